@@ -30,14 +30,14 @@ public sealed class SyncEngine
             token.ThrowIfCancellationRequested();
             var sources=Unique(await source.ReadAsync(kind,token),"source");
             var targets=Unique(await target.ReadAsync(kind,token),"target");
-            if(kind==EntityKind.Kontakt&&contactQuota!=null)
+            if(kind==EntityKind.Contact&&contactQuota!=null)
             {
                 await contactQuota.CheckAsync(sources.Values,targets.Values,state,profile,preview,token);
                 trialSelection=contactQuota.TrialSelection;
                 if(profile.UseTrialEdition&&trialSelection==null)
                     throw new ProfileException("Die begrenzte Testauswahl konnte nicht bestätigt werden.");
                 if(trialSelection!=null)
-                    report?.Invoke(new SyncEvent("trial-selection",$"Testversion: {trialSelection.SelectedContacts} von {trialSelection.Candidates} verfügbaren Kontakten ausgewählt. Maximal {trialSelection.Limit} Kontakte insgesamt; Kontaktfilter werden ignoriert. Die übrigen Kontakte bleiben unverändert.",EntityKind.Kontakt));
+                    report?.Invoke(new SyncEvent("trial-selection",$"Testversion: {trialSelection.SelectedContacts} von {trialSelection.Candidates} verfügbaren Kontakten ausgewählt. Maximal {trialSelection.Limit} Kontakte insgesamt; Kontaktfilter werden ignoriert. Die übrigen Kontakte bleiben unverändert.",EntityKind.Contact));
             }
             summary.SourceRead+=sources.Count; summary.TargetRead+=targets.Count;
             var failuresBefore=summary.Failed+summary.Conflicts;
@@ -89,8 +89,8 @@ public sealed class SyncEngine
                 if(other.Link!=null) { if(other.Link.Scope==scope && !sources.ContainsKey(other.Link.SourceId)) Fail("source-missing","Der verknüpfte DOMUS-Datensatz fehlt. Er wird nicht neu angelegt.",null,other); else summary.Skipped++; continue; }
                 if(other.LegacySourceId!=null){summary.Skipped++;Emit("legacy-unadopted","Die Altkennung benötigt einen eindeutigen Quelldatensatz und die aktivierte Altbestandsübernahme.",null,other);continue;}
                 // Unlinked targets create new source records only when the direction is
-                // TargetToSource.
-                if(profile.Options(kind).Direction!=SyncDirection.TargetToSource||!InScope(other)){summary.Skipped++;continue;}
+                // Bidirectional.
+                if(profile.Options(kind).Direction!=SyncDirection.Bidirectional||!InScope(other)){summary.Skipped++;continue;}
                 if(other.UnsupportedReason!=null){Fail("unsupported-item",other.UnsupportedReason,null,other);continue;}
                 await WriteAsync(WriteSide.Source,null,other);
             }
@@ -105,7 +105,7 @@ public sealed class SyncEngine
         if(item.UnsupportedReason!=null||other?.UnsupportedReason!=null){Fail("unsupported-item",item.UnsupportedReason??other!.UnsupportedReason,item,other);return;}
         if(other==null) { await WriteAsync(WriteSide.Target,item,null); return; }
         var source=ItemHash.Content(item); var destination=ItemHash.Content(other);
-        if(profile.Options(item.Kind).Direction==SyncDirection.SourceToTarget)
+        if(profile.Options(item.Kind).Direction==SyncDirection.FromHvToOutlook)
         {
             // In one-way mode any drift from the stored hashes, including an edit on the target
             // side, rewrites the target from the source.
@@ -144,7 +144,7 @@ public sealed class SyncEngine
             if(creating)summary.Created++;else summary.Updated++;
             Emit(creating?"would-create":"would-update",side.ToString(),item,other);return;
         }
-        ContactReservation? reservation=desired.Kind==EntityKind.Kontakt&&contactQuota!=null?await contactQuota.ReserveAsync(item?.Id,other?.Id,token):null;
+        ContactReservation? reservation=desired.Kind==EntityKind.Contact&&contactQuota!=null?await contactQuota.ReserveAsync(item?.Id,other?.Id,token):null;
         // The intent is saved before the endpoint is touched. A crash or unknown error after the
         // write then leaves a record that RecoverAsync can match on the next run, instead of a
         // silent duplicate.
@@ -207,7 +207,7 @@ public sealed class SyncEngine
     {
         // Pairs that already exist also reserve and confirm, so they count against the contact
         // quota.
-        if(!dryRun&&item.Kind==EntityKind.Kontakt&&contactQuota!=null)
+        if(!dryRun&&item.Kind==EntityKind.Contact&&contactQuota!=null)
         {
             var reservation=await contactQuota.ReserveAsync(item.Id,other.Id,token);
             await contactQuota.ConfirmAsync(reservation,item.Id,token);
@@ -221,7 +221,7 @@ public sealed class SyncEngine
     {
         var link=new SourceLink(scope,item.Id); if(other.Link==link) return;
         if(dryRun) { Emit("would-link","Datenquellenkennung am Outlook-Eintrag hinterlegen.",item,other); return; }
-        if(item.Kind==EntityKind.Kontakt&&contactQuota!=null)
+        if(item.Kind==EntityKind.Contact&&contactQuota!=null)
         {
             // The quota is confirmed before the link write. A later failure still leaves the
             // contact counted.
@@ -308,7 +308,7 @@ public sealed class SyncEngine
         dryRun=false;token=cancellationToken;state=await store.LoadAsync(scope,token);
         var intent=state.Pending.SingleOrDefault(x=>x.Id==operationId)??throw new ProfileException("Der offene Vorgang wurde nicht gefunden.");
         var sources=Unique(await source.ReadAsync(intent.Kind,token),"source");var targets=Unique(await target.ReadAsync(intent.Kind,token),"target");
-        if(intent.Kind==EntityKind.Kontakt&&profile.UseTrialEdition)
+        if(intent.Kind==EntityKind.Contact&&profile.UseTrialEdition)
         {
             if(contactQuota==null)throw new ProfileException("Die Testversion benötigt die gemeinsame Kontaktzählung.");
             await contactQuota.CheckAsync(sources.Values,targets.Values,state,profile,false,token);
@@ -320,7 +320,7 @@ public sealed class SyncEngine
         var selectedSource=intent.Side==WriteSide.Source?recordId:intent.SourceId;var selectedTarget=intent.Side==WriteSide.Target?recordId:intent.TargetId;
         if(!sources.TryGetValue(selectedSource!,out var item)||!targets.TryGetValue(selectedTarget!,out var other)) throw new ProfileException("Vor der Zuordnung müssen beide Datensätze vorhanden sein.");
         if(other.Link!=null&&other.Link!=new SourceLink(scope,selectedSource!)) throw new ProfileException("Der ausgewählte Outlook-Eintrag gehört zu einer anderen Datenquelle.");
-        if(item.Kind==EntityKind.Kontakt&&contactQuota!=null)
+        if(item.Kind==EntityKind.Contact&&contactQuota!=null)
         {
             var reservation=await contactQuota.ReserveAsync(item.Id,other.Id,token);await contactQuota.ConfirmAsync(reservation,item.Id,token);
         }
@@ -339,18 +339,18 @@ public sealed class SyncEngine
         await store.SaveAsync(state,cancellationToken);
         // The write intent has an uncertain result. Only this caller-supplied operation identifier may release
         // its reservation; a normal unused/rejected operation always owns and releases its own reservation.
-        if(operation.Kind==EntityKind.Kontakt&&contactQuota!=null)
+        if(operation.Kind==EntityKind.Contact&&contactQuota!=null)
             await contactQuota.DiscardAsync(operation.SourceId,operation.TargetId,cancellationToken);
     }
     /// <summary>
     /// While a trial selection is active, the contact filter is bypassed. A null AppointmentUser
     /// admits every appointment.
     /// </summary>
-    private bool InScope(SyncItem item)=>item.Kind==EntityKind.Kontakt?trialSelection!=null||profile.ContactFilter.Matches(item):profile.AppointmentUser==null||string.Equals(item.Value("User"),profile.AppointmentUser,StringComparison.OrdinalIgnoreCase);
+    private bool InScope(SyncItem item)=>item.Kind==EntityKind.Contact?trialSelection!=null||profile.ContactFilter.Matches(item):profile.AppointmentUser==null||string.Equals(item.Value("User"),profile.AppointmentUser,StringComparison.OrdinalIgnoreCase);
     private bool InTrialSelection(EntityKind kind,string? sourceId,string? targetId)
     {
         // For contacts in a trial, a match on either the source id or the target id is enough.
-        return kind!=EntityKind.Kontakt||trialSelection==null||(sourceId!=null&&trialSelection.SourceIds.Contains(sourceId))||(targetId!=null&&trialSelection.TargetIds.Contains(targetId));
+        return kind!=EntityKind.Contact||trialSelection==null||(sourceId!=null&&trialSelection.SourceIds.Contains(sourceId))||(targetId!=null&&trialSelection.TargetIds.Contains(targetId));
     }
     /// <summary>
     /// An empty or repeated id on either side aborts before any write. Ids are compared ordinally.
@@ -358,5 +358,5 @@ public sealed class SyncEngine
     private static Dictionary<string,SyncItem> Unique(IReadOnlyList<SyncItem> items,string side){if(items.Any(x=>string.IsNullOrWhiteSpace(x.Id))||items.GroupBy(x=>x.Id,StringComparer.Ordinal).Any(x=>x.Count()>1))throw new ProfileException("Doppelte oder leere Kennungen auf der Seite "+side+" erhalten.");return items.ToDictionary(x=>x.Id,StringComparer.Ordinal);}
     private void Emit(string code,string message,SyncItem? item,SyncItem? other)=>report?.Invoke(new SyncEvent(code,message,item?.Kind??other?.Kind,item?.Id,other?.Id));
     private void Fail(string code,string message,SyncItem? item,SyncItem? other=null){summary.Failed++;Emit(code,message,item,other);}
-    private void Conflict(string code,string message,SyncItem? item,SyncItem? other){summary.Conflicts++;Emit(code,message,item,other);}
+    private void Conflict(string code,string message,SyncItem? item,SyncItem? other=null){summary.Conflicts++;Emit(code,message,item,other);}
 }

@@ -11,7 +11,7 @@ namespace ZALDATO.EasyOutlookSync.Outlook.Com;
 
 public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsyncDisposable
 {
-    public OutlookComEndpoint(OutlookOptions options, string? appointmentUser = null, bool editContactTitle = false, bool supportsAppointments = true, DomusProduct product = DomusProduct.Dalbedor) { this.options = options; this.appointmentUser = appointmentUser; this.editContactTitle = editContactTitle; this.supportsAppointments = supportsAppointments; this.product = product; worker = new(); }
+    public OutlookComEndpoint(OutlookOptions options, string? appointmentUser = null, bool editContactTitle = false, bool supportsAppointments = true, DomusProduct product = DomusProduct.Domus1000) { this.options = options; this.appointmentUser = appointmentUser; this.editContactTitle = editContactTitle; this.supportsAppointments = supportsAppointments; this.product = product; worker = new(); }
     public string Identity => OutlookIdentity.Classic(options);
     /// <summary>
     /// Like every COM call here, this runs on worker, so session and application are only used from

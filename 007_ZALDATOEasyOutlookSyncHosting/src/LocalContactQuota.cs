@@ -87,7 +87,7 @@ public sealed class LocalContactQuota : IContactQuota, IDisposable
         var usage = AllKeys.ToHashSet(StringComparer.Ordinal);
         usage.UnionWith(sourceItems.Where(x => x.UnsupportedReason is null && profile.ContactFilter.Matches(x)).Select(x => SourceKey(x.Id)));
         // In two-way mode, unlinked and unmapped target contacts are counted too.
-        if (profile.Contacts.Direction is SyncDirection.Both)
+        if (profile.Contacts.Direction is SyncDirection.Bidirectional)
             usage.UnionWith(targetItems.Where(x => x.Link is null && x.LegacySourceId is null && x.UnsupportedReason is null && !state.Entries.Any(y => y.Kind is EntityKind.Contact && y.TargetId == x.Id) && profile.ContactFilter.Matches(x)).Select(x => TargetKey(x.Id)));
         CheckLimit(usage.Count);
         if (!preview) Save(token);
@@ -122,7 +122,7 @@ public sealed class LocalContactQuota : IContactQuota, IDisposable
         // ledger and 3 for new. Ties put source items before target items, then sort by ordinal
         // id, so the same inputs give the same selection.
         var candidates = sources.Where(x => x.UnsupportedReason is null).Select(x => { var key = SourceKey(x.Id); var managed = mappedSources.Contains(x.Id) || pendingSources.Contains(x.Id); return new Candidate(x.Id, key, true, selected.Contains(key) ? 0 : managed ? 1 : usage.Contains(key) ? 2 : 3); }).ToList();
-        if (profile.Contacts.Direction is SyncDirection.Both)
+        if (profile.Contacts.Direction is SyncDirection.Bidirectional)
             candidates.AddRange(targets.Where(x => x.Link is null && x.LegacySourceId is null && x.UnsupportedReason is null && !mappedTargets.Contains(x.Id)).Select(x => { var key = TargetKey(x.Id); var managed = pendingTargets.Contains(x.Id); return new Candidate(x.Id, key, false, selected.Contains(key) ? 0 : managed ? 1 : usage.Contains(key) ? 2 : 3); }));
         foreach (var candidate in candidates.OrderBy(x => x.Priority).ThenByDescending(x => x.Source).ThenBy(x => x.Id, StringComparer.Ordinal))
         {
