@@ -112,7 +112,7 @@ internal static class GraphContactMapping
         if (!count.HasValue || data.ContainsKey("PhoneMobile")) data["PhoneMobile"] = Text(value, "mobilePhone");
         if (!count.HasValue || data.ContainsKey("PhoneMobileSecond")) data["PhoneMobileSecond"] = properties.GetValueOrDefault("String 0x3A1F", "");
         foreach ((string field, string microsoft, int index) in new[] { ("Email", "primaryEmailAddress", 0), ("EmailSecond", "secondaryEmailAddress", 1), ("EmailThird", "tertiaryEmailAddress", 2) })
-            if (field != "EmailThird" || product == DomusProduct.OBJECT)
+            if (field != "EmailThird" || product == DomusProduct.DomusErp)
             if (!count.HasValue || data.ContainsKey(field))
                 data[field] = value.ContainsKey(microsoft)
                     ? value[microsoft]?["address"]?.GetValue<string>() ?? ""
@@ -124,7 +124,7 @@ internal static class GraphContactMapping
         ReadAddress(data, address, "");
         data["PoBox"] = properties.GetValueOrDefault(business ? "String 0x3A2B" : "String 0x3A5E", "");
         data["Fax"] = properties.GetValueOrDefault(business ? "String 0x3A24" : "String 0x3A25", "");
-        if (product == DomusProduct.OBJECT)
+        if (product == DomusProduct.DomusErp)
         {
             if (count.HasValue && data.ContainsKey("JobTitle")) data["JobTitle"] = Text(value, "jobTitle");
             ReadAddress(data, value["otherAddress"] as JsonObject, "Mailing", count.HasValue ? data.ContainsKey : null);
@@ -148,7 +148,7 @@ internal static class GraphContactMapping
         // Any country still longer than three characters is a name that Country could not map to a
         // code, so writing is blocked.
         bool unsupportedCountry = new[] { "Country", "MailingCountry" }.Any(x => data.GetValueOrDefault(x, "").Length > 3);
-        return new SyncItem { Kind = EntityKind.CONTACT, Id = Text(value, "id"), Data = data, Revision = revision,
+        return new SyncItem { Kind = EntityKind.Contact, Id = Text(value, "id"), Data = data, Revision = revision,
             Link = scope is null ? null : new SourceLink(scope, sourceId!), LegacySourceId = legacyId,
             ModifiedAt = DateTimeOffset.TryParse(Text(value, "lastModifiedDateTime"), CultureInfo.InvariantCulture, out DateTimeOffset modified) ? modified : null,
             UnsupportedReason = revision.Length == 0 ? "Microsoft Graph liefert keine ETag-Versionskennung für diesen Kontakt. Änderungen wurden gesperrt." :
@@ -157,7 +157,7 @@ internal static class GraphContactMapping
 
     public static JsonObject Write(SyncItem item, JsonObject? before, SourceLink? link, DomusProduct product, bool editTitle)
     {
-        if (item.Kind != EntityKind.CONTACT) throw new WriteRejectedException("Die Microsoft-365-Anbindung unterstützt Kontakte.");
+        if (item.Kind != EntityKind.Contact) throw new WriteRejectedException("Die Microsoft-365-Anbindung unterstützt Kontakte.");
         if (item.UnsupportedReason is not null) throw new WriteRejectedException(item.UnsupportedReason);
         if (string.IsNullOrWhiteSpace(item.Value("FirstName")) && string.IsNullOrWhiteSpace(item.Value("LastName")) &&
             string.IsNullOrWhiteSpace(item.Value("CompanyName"))) throw new WriteRejectedException("Kontakte benötigen einen Namen.");
@@ -167,7 +167,7 @@ internal static class GraphContactMapping
         if (before?.ContainsKey("displayName") == true) result["displayName"] = before["displayName"]!.DeepClone();
         if (item.Data.ContainsKey("PhoneMobile")) result["mobilePhone"] = item.Value("PhoneMobile");
         foreach ((string field, string microsoft) in new[] { ("Email", "primaryEmailAddress"), ("EmailSecond", "secondaryEmailAddress"), ("EmailThird", "tertiaryEmailAddress") })
-            if (item.Data.ContainsKey(field) && (field != "EmailThird" || product == DomusProduct.OBJECT))
+            if (item.Data.ContainsKey(field) && (field != "EmailThird" || product == DomusProduct.DomusErp))
                 result[microsoft] = item.Value(field).Length == 0 ? null : new JsonObject
                 {
                     ["address"] = item.Value(field),
@@ -178,7 +178,7 @@ internal static class GraphContactMapping
         // The physical address is always sent. It starts from a copy of the existing one, so
         // fields this item does not hold stay unchanged.
         result[physical] = WriteAddress(item, before?[physical] as JsonObject, "");
-        if (product == DomusProduct.OBJECT)
+        if (product == DomusProduct.DomusErp)
         {
             if (item.Data.ContainsKey("JobTitle")) result["jobTitle"] = item.Value("JobTitle");
             if (item.Data.Keys.Any(x => x.StartsWith("Mailing", StringComparison.Ordinal))) result["otherAddress"] = WriteAddress(item, before?["otherAddress"] as JsonObject, "Mailing");
@@ -198,7 +198,7 @@ internal static class GraphContactMapping
         properties[business ? "String 0x3A24" : "String 0x3A25"] = item.Value("Fax");
         properties[business ? "String 0x3A2B" : "String 0x3A5E"] = item.Value("PoBox");
         if (item.Data.ContainsKey("PhoneMobileSecond")) properties["String 0x3A1F"] = item.Value("PhoneMobileSecond");
-        if (product == DomusProduct.OBJECT && item.Data.ContainsKey("MailingPoBox")) properties["String 0x3A64"] = item.Value("MailingPoBox");
+        if (product == DomusProduct.DomusErp && item.Data.ContainsKey("MailingPoBox")) properties["String 0x3A64"] = item.Value("MailingPoBox");
         result["singleValueExtendedProperties"] = Extended(properties);
         return result;
     }

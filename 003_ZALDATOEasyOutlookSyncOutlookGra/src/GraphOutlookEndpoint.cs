@@ -42,7 +42,7 @@ public sealed class GraphOutlookEndpoint : IOutlookEndpoint, IAsyncDisposable
         // The result is cached per instance. Changes to options after the first successful check
         // are not re-verified, and the same applies to folderId.
         if (accountVerified) return;
-        options.Validate(requireMailbox: true);
+        options.Validate(requireAccount: true);
         var me = await transport.SendAsync(HttpMethod.Get, "me?$select=id", null, token);
         if (GraphContactMapping.Text(me, "id") != options.UserId)
             throw new ProfileException("Das angemeldete Microsoft-Postfach weicht vom bestätigten Profil ab. Bitte erneut mit Microsoft anmelden.");

@@ -47,7 +47,7 @@ public static class CliApplication
             {
                 if (log is not null)
                 {
-                    log.Write("error", new { message }, truncated: true);
+                    log.Write("error", new { message }, error: true);
                     return;
                 }
             }
@@ -78,28 +78,32 @@ public static class CliApplication
                 throw new ProfileException("Der Profilpfad ist erforderlich.");
             }
 
-            // The profile loads without a cancellation token because the Ctrl+C handler is not
-            // attached until later.
-            var profile = await JsonProfileLoader.LoadAsync(cli.ProfilePath, product, default).ConfigureAwait(false);
             var profilePath = Path.GetFullPath(cli.ProfilePath);
+            var profile = ProfileFiles.Load(profilePath);
+            if (profile.Product != product)
+            {
+                throw new ProfileException("Das ausgewählte Profil gehört zum anderen DOMUS-System.");
+            }
+            ProfileFiles.ResolvePaths(profile, profilePath);
+            // Sign-in, sign-out and the database probe need neither target folders nor a
+            // confirmed account; the folder listing needs the account but no folder yet.
+            var outlookReady = cli.Command is not ("microsoft-login" or "microsoft-logout" or "probe-database");
+            profile.Validate(product, true, outlookReady && cli.Command != "list-folders", outlookReady);
             // Logout runs before the log, the lock and the Outlook setup, so it leaves no run log
             // and needs no sign-in.
             if (cli.Command == "microsoft-logout")
             {
-                using var account = new MicrosoftDelegatedAuthenticator(profilePath);
-                await account.ClearCacheAsync(default).ConfigureAwait(false);
+                await new MicrosoftAuthentication(profile.Outlook.Graph).SignOutAsync().ConfigureAwait(false);
+                SaveAccount(profilePath, null);
                 return ExitCodes.Success;
             }
 
             // Errors raised before this point, including parse and profile errors, go only to the
             // console.
-            log = RunLog.Create(profile.Paths.LogFolder);
-            if (product == DomusProduct.Generic)
-            {
-                Write("warning", new { message = "Generisches Produkt: Standard-Entitätsfelder wurden ergänzt; produktspezifische Zusatzfelder erfordern ein ausdrückliches Profil." });
-            }
+            log = new RunLog(profile.LogDirectory, profile.Id);
 
-            var cancellation = new CancellationTokenSource();
+            // The profile's timeout bounds the whole run.
+            using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(profile.TimeoutSeconds));
             ConsoleCancelEventHandler cancellationHandler = (_, eventArgs) =>
             {
                 // Die Graceful-Stop-Zusage wird nicht vorzeitig durch das Beenden des Prozesses beantwortet.
@@ -109,8 +113,8 @@ public static class CliApplication
             Console.CancelKeyPress += cancellationHandler;
             try
             {
-                // Reaching this line means the profile has already loaded successfully, and that
-                // load is the whole validation.
+                // Reaching this line means the profile has already loaded and validated
+                // successfully, and that is the whole validation.
                 if (cli.Command == "validate")
                 {
                     Write("done", new { ok = true, validated = true });
@@ -119,43 +123,29 @@ public static class CliApplication
 
                 if (cli.Command == "microsoft-login")
                 {
-                    using var account = new MicrosoftDelegatedAuthenticator(profile.ProfilePath);
-                    var signedIn = await account.EnsureSignedInAsync(cancellation.Token).ConfigureAwait(false);
-                    Write("info", new { message = "Microsoft-Anmeldung bestätigt.", account = signedIn.UserPrincipalName });
+                    var signedIn = await new MicrosoftAuthentication(profile.Outlook.Graph).SignInAsync(cancellation.Token).ConfigureAwait(false);
+                    SaveAccount(profilePath, signedIn);
+                    Write("info", new { message = "Microsoft-Anmeldung bestätigt.", account = signedIn.UserName });
                     Write("done", new { ok = true, action = "microsoft-login", account = signedIn.AccountId });
                     return ExitCodes.Success;
                 }
 
                 // This is handled before the Outlook endpoint is opened, so it works without
                 // Outlook and without a Microsoft sign-in.
+                async Task ProbeDatabaseAsync()
+                {
+                    await using var probeSource = sourceFactory(profile.Database);
+                    Write("database-verified", new { Version = await probeSource.ProbeAsync(cancellation.Token).ConfigureAwait(false), Source = product.ToString() });
+                }
                 if (cli.Command == "probe-database")
                 {
-                    var probeSource = sourceFactory(profile.Database);
-                    await probeSource.ConfigureAsync(profile.Fields, cancellation.Token).ConfigureAwait(false);
-                    probeSource.Open();
-                    Write("probe", new
-                    {
-                        ok = true,
-                        source = product.ToString(),
-                        sequence = await probeSource.GetLastSequenceAsync(cancellation.Token).ConfigureAwait(false),
-                    });
+                    await ProbeDatabaseAsync().ConfigureAwait(false);
                     return ExitCodes.Success;
                 }
 
                 // Every command below this line needs a working Outlook endpoint. With Microsoft
-                // enabled, that means a completed sign-in.
-                IOutlookEndpoint outlook;
-                if (profile.Microsoft.Enabled)
-                {
-                    var authenticator = new MicrosoftDelegatedAuthenticator(profile.ProfilePath);
-                    var account = await authenticator.EnsureSignedInAsync(cancellation.Token).ConfigureAwait(false);
-                    outlook = new GraphOutlookEndpoint(account, profile.Paths.GraphDeltaCache, profile.Microsoft.UseDeltaQueries);
-                }
-                else
-                {
-                    outlook = ConfigurationDiscovery.OutlookStatus(profile.Fields).Open();
-                }
-
+                // 365, that means a completed sign-in.
+                await using var outlook = OutlookTargetFactory.Create(profile);
                 if (cli.Command == "list-folders")
                 {
                     var folders = await outlook.ListFoldersAsync(cancellation.Token).ConfigureAwait(false);
@@ -163,91 +153,74 @@ public static class CliApplication
                     return ExitCodes.Success;
                 }
 
+                // The configured folders are read, so a missing folder or sign-in shows here.
+                async Task ProbeOutlookAsync()
+                {
+                    foreach (var kind in profile.EnabledKinds())
+                    {
+                        await outlook.ReadAsync(kind, cancellation.Token).ConfigureAwait(false);
+                    }
+                    var microsoft = profile.Outlook.Provider == OutlookProvider.Microsoft365;
+                    Write("probe", new { ok = true, source = microsoft ? "microsoft365" : "classic", mailbox = microsoft ? profile.Outlook.Graph.UserName : profile.Outlook.ProfileName });
+                }
                 if (cli.Command == "probe-outlook")
                 {
-                    Write("probe", new
-                    {
-                        ok = true,
-                        source = profile.Microsoft.Enabled ? "microsoft365" : "classic",
-                        mailbox = profile.Microsoft.Enabled ? profile.Microsoft.MailboxAddress : OutlookUtilities.GetMailboxAddress(),
-                    });
+                    await ProbeOutlookAsync().ConfigureAwait(false);
                     return ExitCodes.Success;
                 }
 
                 if (cli.Command == "probe")
                 {
-                    var probeSource = sourceFactory(profile.Database);
-                    await probeSource.ConfigureAsync(profile.Fields, cancellation.Token).ConfigureAwait(false);
-                    probeSource.Open();
-                    Write("probe", new { ok = true, source = product.ToString(), sequence = await probeSource.GetLastSequenceAsync(cancellation.Token).ConfigureAwait(false) });
-                    Write("probe", new { ok = true, source = profile.Microsoft.Enabled ? "microsoft365" : "classic", mailbox = profile.Microsoft.Enabled ? profile.Microsoft.MailboxAddress : OutlookUtilities.GetMailboxAddress() });
+                    await ProbeDatabaseAsync().ConfigureAwait(false);
+                    await ProbeOutlookAsync().ConfigureAwait(false);
                     return ExitCodes.Success;
                 }
 
                 // Only the state-changing commands below take the profile lock. The probes and
                 // folder listing above run without it. A held lock ends with the lock-conflict
                 // exit code.
-                using var profileLock = ProfileLock.Acquire(profile.Paths.LockFile);
+                using var profileLock = ProfileLock.Acquire(Path.Combine(profile.StateDirectory, profile.Id + ".lock"));
+                var statePath = Path.Combine(profile.StateDirectory, profile.Id + ".state.json");
                 // The store is disposed before the lock, because using-declarations are released
                 // in reverse order.
-                await using var store = new JsonStateStore(profile.Paths.StateFile, profilePath);
-                if (cli.Command == "discard-pending")
-                {
-                    await store.DiscardPendingAsync(cli.OperationId!, cancellation.Token).ConfigureAwait(false);
-                    Write("info", new { message = "Nicht als vorhanden bestätigte Kontaktanlage bestätigt verworfen.", operationId = cli.OperationId });
-                    return ExitCodes.Success;
-                }
-                var quota = new LocalContactQuota(Path.Combine(profile.Paths.DataFolder, "contact-quota.json"), profilePath);
+                await using var store = new JsonStateStore(statePath);
+                await using var source = sourceFactory(profile.Database);
+                var binding = OutlookIdentity.Binding(profile, source.Identity, outlook.Identity);
+                using var quota = new LocalContactQuota(source.ContactLicenseIdentity, binding, new UserLicenseStore().Status(profile.UseTrialEdition));
                 if (cli.Command == "migrate-to-microsoft365")
                 {
-                    var result = await store.MigrateToMicrosoft365Async(cli.DryRun, cancellation.Token).ConfigureAwait(false);
+                    var graph = outlook as GraphOutlookEndpoint ?? throw new ProfileException("Für die Übernahme bitte zuerst Microsoft 365 als Outlook-Ziel wählen.");
+                    var result = await Microsoft365Migration.RunAsync(profile, source, graph, store, statePath, quota, cli.DryRun, cancellation.Token).ConfigureAwait(false);
                     Write("microsoft365-migration", result);
-                    // A dry run reports the migration but never records it as reconciled.
-                    if (!cli.DryRun)
-                    {
-                        await store.MarkReconciledAsync("microsoft365-migration", DateTimeOffset.UtcNow, cancellation.Token).ConfigureAwait(false);
-                    }
-                    // "planned" adds three counts. For example, 3 creations, 2 recovered mappings
-                    // and 1 orphan give 6.
-                    Write("done", new { ok = true, action = "migrate-to-microsoft365", planned = result.TargetCreatePlanned + result.RecoveredMappings + result.OrphanMappingsMarkedDeleted, blocked = result.RequiresUserDecision, dryRun = cli.DryRun });
+                    Write("done", new { ok = true, action = "migrate-to-microsoft365", contacts = result.Contacts, completed = result.Completed, backup = result.BackupPath, dryRun = cli.DryRun });
+                    return ExitCodes.Success;
+                }
+
+                // Runs accept only contacts linked to this binding.
+                if (outlook is GraphOutlookEndpoint runTarget)
+                {
+                    runTarget.RequiredScope = binding;
+                }
+                var engine = new SyncEngine(source, outlook, store, profile, binding, WriteTruncated, quota);
+                if (cli.Command == "discard-pending")
+                {
+                    await engine.DiscardPendingAsync(cli.OperationId!, cancellation.Token).ConfigureAwait(false);
+                    Write("info", new { message = "Nicht als vorhanden bestätigte Kontaktanlage bestätigt verworfen.", operationId = cli.OperationId });
                     return ExitCodes.Success;
                 }
 
                 if (cli.Command == "resolve-pending")
                 {
-                    await store.ResolvePendingAsync(cli.OperationId!, cli.RecordId!, cancellation.Token).ConfigureAwait(false);
+                    await engine.ResolvePendingAsync(cli.OperationId!, cli.RecordId!, cancellation.Token).ConfigureAwait(false);
                     Write("info", new { message = "Nicht abgeschlossene Kontaktanlage manuell bestätigt.", operationId = cli.OperationId, recordId = cli.RecordId });
                     return ExitCodes.Success;
                 }
 
-                var source = sourceFactory(profile.Database);
-                await source.ConfigureAsync(profile.Fields, cancellation.Token).ConfigureAwait(false);
-                source.Open();
-                // Archiving is forced on whenever Microsoft 365 is enabled. The mapper and the
-                // engine options must get the same value.
-                var mapper = new SyncMapper(profile.Fields.ContactAccessKey, profile.Behavior.ArchiveStaleRecords || profile.Microsoft.Enabled);
-                var engine = new SyncEngine(
-                    source,
-                    outlook,
-                    store,
-                    mapper,
-                    quota,
-                    options: new SyncEngineOptions
-                    {
-                        MaxRecords = profile.Behavior.MaxRecordsPerRun,
-                        DryRun = cli.DryRun,
-                        ArchiveStaleRecords = profile.Behavior.ArchiveStaleRecords || profile.Microsoft.Enabled,
-                        MaximumBackoff = profile.Behavior.MaximumBackoff,
-                    });
-                // Integration fields are ensured before the pass, so the run can rely on them
-                // existing.
-                await engine.EnsureIntegrationFieldsAsync(cancellation.Token).ConfigureAwait(false);
-
-                var summary = await engine.RunOnceAsync(cancellation.Token).ConfigureAwait(false);
+                var summary = await engine.RunAsync(cli.DryRun, cancellation.Token).ConfigureAwait(false);
                 Write("summary", summary);
 
-                Write("done", new { ok = true });
-                return ExitCodes.Success;
+                Write("done", new { ok = summary.Succeeded });
+                return summary.Succeeded ? ExitCodes.Success : ExitCodes.SynchronizationFailed;
             }
             finally
             {
@@ -259,20 +232,20 @@ public static class CliApplication
             WriteError("Vorgang wurde abgebrochen. Profil- und Outlook-Zustand werden sicher geschlossen.");
             return ExitCodes.Cancelled;
         }
-        catch (ProfileLockException exception)
+        catch (AlreadyRunningException exception)
         {
             WriteError(exception.Message);
-            return ExitCodes.LockConflict;
+            return ExitCodes.AlreadyRunning;
         }
         catch (ProfileException exception)
         {
             WriteError(exception.Message);
-            return ExitCodes.ConfigurationError;
+            return ExitCodes.InvalidConfiguration;
         }
         catch (InvalidOperationException exception)
         {
             WriteError(exception.Message);
-            return ExitCodes.SyncError;
+            return ExitCodes.SynchronizationFailed;
         }
         catch (Exception exception)
         {
@@ -281,20 +254,35 @@ public static class CliApplication
                 or System.Security.Authentication.AuthenticationException or System.Security.Cryptography.CryptographicException)
             {
                 WriteError("Ein Outlook-, Authentifizierungs-, Netzwerk- oder Sicherheitsfehler ist aufgetreten. Details wären möglicherweise personenbezogen und werden in keine Ausgabe geschrieben.");
-                return ExitCodes.SyncError;
+                return ExitCodes.SynchronizationFailed;
             }
             WriteError(exception.Message);
-            return ExitCodes.SyncError;
+            return ExitCodes.SynchronizationFailed;
         }
         finally
         {
             // The log is disposed on every exit path, after any error has already been written to
             // it.
-            if (log is not null)
-            {
-                await log.DisposeAsync().ConfigureAwait(false);
-            }
+            log?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Stores the confirmed Microsoft account in the profile file, or clears it on sign-out; the
+    /// file is read again, so resolved paths are not written back.
+    /// </summary>
+    private static void SaveAccount(string profilePath, MicrosoftAccount? account)
+    {
+        var node = JsonSerializer.SerializeToNode(ProfileFiles.Load(profilePath), SyncProfile.Json)!;
+        var graph = node["Outlook"]!["Graph"]!;
+        graph["AccountId"] = account?.AccountId ?? "";
+        graph["UserId"] = account?.UserId ?? "";
+        graph["UserName"] = account?.UserName ?? "";
+        if (account is not null)
+        {
+            graph["TenantId"] = account.TenantId;
+        }
+        ProfileFiles.Save(profilePath, node.Deserialize<SyncProfile>(SyncProfile.Json)!);
     }
 
     /// <summary>

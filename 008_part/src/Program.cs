@@ -6,5 +6,5 @@ using ZALDATO.EasyOutlookSync.DomusErp;
 // built from.
 return await CliApplication.RunAsync(
     args,
-    DomusProduct.Erp,
+    DomusProduct.DomusErp,
     options => new DomusErpEndpoint(options));
