@@ -15,7 +15,9 @@ internal sealed class StaWorker : IDisposable
                     action();
             })
         { IsBackground = true, Name = "EasyOutlookSync Outlook STA" };
-        thread.SetApartmentState(ApartmentState.STA);
+        // Apartments exist only on Windows; elsewhere Outlook is not registered and the endpoint
+        // stops at its own message.
+        if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
     }
 
