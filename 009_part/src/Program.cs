@@ -10,6 +10,6 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
-        return DesktopApplication.Run(DomusProduct.Erp, args);
+        return DesktopApplication.Run(DomusProduct.DomusErp, args);
     }
 }

@@ -67,7 +67,7 @@ public static class DesktopApplication
             // Keeps the loop alive until Shutdown(exitCode) is called, so the exit code comes from
             // the check result.
             application.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-            var window = new MainForm(product, useShortIntervals: true)
+            var window = new MainForm(product, testMode: true)
             {
                 ShowActivated = false,
                 ShowInTaskbar = false

@@ -110,13 +110,13 @@ public sealed partial class MainForm : Window
         NewProfile();
     }
 
-    private string ProductTitle => product == DomusProduct.Immo6 ? "DOMUS ERP" : "DOMUS 1000";
+    private string ProductTitle => product == DomusProduct.DomusErp ? "DOMUS ERP" : "DOMUS 1000";
     private string WindowTitle => "JalriRo - EasyOutlookSync für " + ProductTitle;
-    private bool SupportsAppointments => product == DomusProduct.Immo1000;
+    private bool SupportsAppointments => product == DomusProduct.Domus1000;
     /// <summary>
     /// False whenever no provider is selected.
     /// </summary>
-    private bool IsMicrosoft365 => Get<ComboBox>("OutlookProvider").SelectedItem is Choice<OutlookProvider> provider && provider.Value == OutlookProvider.Graph;
+    private bool IsMicrosoft365 => Get<ComboBox>("OutlookProvider").SelectedItem is Choice<OutlookProvider> provider && provider.Value == OutlookProvider.Microsoft365;
 
     private Grid Page(string name)
     {
@@ -335,8 +335,8 @@ public sealed partial class MainForm : Window
     private void BuildDatabase()
     {
         var form = Page("Datenbank");
-        Section(form, product == DomusProduct.Immo6 ? "SQL-Server-Verbindung" : "DOMUS-1000-Datenbank");
-        if (product == DomusProduct.Immo6)
+        Section(form, product == DomusProduct.DomusErp ? "SQL-Server-Verbindung" : "DOMUS-1000-Datenbank");
+        if (product == DomusProduct.DomusErp)
         {
             Row(form, "Server / Instanz", "Server", new TextBox());
             Row(form, "Datenbank", "Database", new TextBox());
@@ -374,8 +374,8 @@ public sealed partial class MainForm : Window
         var form = Page("Outlook");
         var provider = new ComboBox();
         AddChoices(provider,
-            new Choice<OutlookProvider>("Klassisches Outlook (Windows)", OutlookProvider.Mapi),
-            new Choice<OutlookProvider>("Microsoft 365 (direkt)", OutlookProvider.Graph));
+            new Choice<OutlookProvider>("Klassisches Outlook (Windows)", OutlookProvider.Classic),
+            new Choice<OutlookProvider>("Microsoft 365 (direkt)", OutlookProvider.Microsoft365));
         Row(form, "Verbindung", "OutlookProvider", provider);
 
         classicSettings = OutlookGroup(form);
@@ -530,9 +530,9 @@ public sealed partial class MainForm : Window
     {
         var direction = new ComboBox();
         AddChoices(direction,
-            new Choice<SyncDirection>("Nur DOMUS → Outlook", SyncDirection.DomusToOutlook),
+            new Choice<SyncDirection>("Nur DOMUS → Outlook", SyncDirection.FromHvToOutlook),
             new Choice<SyncDirection>("Beidseitig", SyncDirection.Bidirectional),
-            new Choice<SyncDirection>("Beidseitig, nur bestehende DOMUS-Datensätze", SyncDirection.BidirectionalUpdateOnly));
+            new Choice<SyncDirection>("Beidseitig, nur bestehende DOMUS-Datensätze", SyncDirection.ExistingHvOnly));
         return direction;
     }
 
@@ -540,9 +540,9 @@ public sealed partial class MainForm : Window
     {
         var policy = new ComboBox();
         AddChoices(policy,
-            new Choice<ConflictPolicy>("Konflikte melden", ConflictPolicy.ReportConflict),
-            new Choice<ConflictPolicy>("DOMUS-Werte übernehmen", ConflictPolicy.DomusWins),
-            new Choice<ConflictPolicy>("Outlook-Werte übernehmen", ConflictPolicy.OutlookWins));
+            new Choice<ConflictPolicy>("Konflikte melden", ConflictPolicy.Report),
+            new Choice<ConflictPolicy>("DOMUS-Werte übernehmen", ConflictPolicy.SourceWins),
+            new Choice<ConflictPolicy>("Outlook-Werte übernehmen", ConflictPolicy.TargetWins));
         return policy;
     }
 
@@ -585,7 +585,7 @@ public sealed partial class MainForm : Window
         Row(form, "Objektnummer bis (optional)", "BuildingTo", new TextBox());
         Row(form, "Suchbegriff von (optional)", "KeywordFrom", new TextBox());
         Row(form, "Suchbegriff bis (optional)", "KeywordTo", new TextBox());
-        if (product == DomusProduct.Immo1000)
+        if (product == DomusProduct.Domus1000)
             Note(form, "Das vorhandene DOMUS-1000-Datenmodell verwendet ein gemeinsames Mieter-/Eigentümerkennzeichen.");
     }
 
@@ -714,8 +714,8 @@ public sealed partial class MainForm : Window
         if (cancellation is not null || !ConfirmReplaceProfile())
             return;
 
-        // Example: product Immo6 gives an id like "immo6-3f2a9c1b" and the variable name
-        // "EASYOUTLOOKSYNC_IMMO6_3F2A9C1B".
+        // Example: product DomusErp gives an id like "domuserp-3f2a9c1b" and the variable name
+        // "EASYOUTLOOKSYNC_DOMUSERP_3F2A9C1B".
         var id = product.ToString().ToLowerInvariant() + "-" + Guid.NewGuid().ToString("N")[..8];
         profilePath = null;
         storedCredentialFile = "";
@@ -801,7 +801,7 @@ public sealed partial class MainForm : Window
             SetText("Database", connection.Database);
             SetText("DatabaseUser", connection.User);
             Get<PasswordBox>("DatabasePassword").Password = connection.Password;
-            if (product == DomusProduct.Immo6)
+            if (product == DomusProduct.DomusErp)
             {
                 SetText("Server", connection.Server);
                 SetText("SqlSchema", profile.Database.SqlSchema);
@@ -923,7 +923,7 @@ public sealed partial class MainForm : Window
                 CredentialFile = credentialFile,
                 ExpectedVersion = Txt("ExpectedVersion"),
                 TimeZoneId = Selected<string>("TimeZone"),
-                SqlSchema = product == DomusProduct.Immo6 ? Txt("SqlSchema") : "dbo",
+                SqlSchema = product == DomusProduct.DomusErp ? Txt("SqlSchema") : "dbo",
                 CommandTimeoutSeconds = NumberValue("CommandTimeout", 3_600),
                 ErpCommunicationTypes = new Dictionary<string, int>(erpCommunicationTypes, StringComparer.Ordinal)
             },
@@ -949,7 +949,7 @@ public sealed partial class MainForm : Window
                 CalendarStoreId = SupportsAppointments ? Txt("CalendarStoreId") : ""
             },
             Contacts = new() { Enabled = Check("ContactsEnabled"), Direction = Selected<SyncDirection>("ContactsDirection") },
-            Appointments = new() { Enabled = SupportsAppointments && Check("AppointmentsEnabled"), Direction = SupportsAppointments ? Selected<SyncDirection>("AppointmentsDirection") : SyncDirection.DomusToOutlook },
+            Appointments = new() { Enabled = SupportsAppointments && Check("AppointmentsEnabled"), Direction = SupportsAppointments ? Selected<SyncDirection>("AppointmentsDirection") : SyncDirection.FromHvToOutlook },
             AppointmentUser = SupportsAppointments ? Filter("AppointmentUser") : null,
             ContactFilter = new()
             {
@@ -972,7 +972,7 @@ public sealed partial class MainForm : Window
         connection.Database = Txt("Database");
         connection.User = Txt("DatabaseUser");
         connection.Password = Get<PasswordBox>("DatabasePassword").Password;
-        if (product == DomusProduct.Immo6)
+        if (product == DomusProduct.DomusErp)
         {
             connection.Server = Txt("Server");
             connection.WindowsAuthentication = Check("WindowsAuthentication");
@@ -1432,7 +1432,7 @@ public sealed partial class MainForm : Window
             if (fields.TryGetValue(key, out var field))
                 field.IsEnabled = protect;
         }
-        var integrated = product == DomusProduct.Immo6 && Check("WindowsAuthentication");
+        var integrated = product == DomusProduct.DomusErp && Check("WindowsAuthentication");
         Get<TextBox>("DatabaseUser").IsEnabled = protect && !integrated;
         Get<PasswordBox>("DatabasePassword").IsEnabled = protect && !integrated;
     }
@@ -1588,8 +1588,8 @@ public sealed partial class MainForm : Window
         try { CurrentConnection(); throw new InvalidOperationException("Eine unvollständige Verbindung wurde für den Betrieb akzeptiert."); }
         catch (ProfileException) { }
 
-        SetText("Database", product == DomusProduct.Immo6 ? "Testdatenbank" : @"C:\Test\Domus1000.mdb");
-        if (product == DomusProduct.Immo6)
+        SetText("Database", product == DomusProduct.DomusErp ? "Testdatenbank" : @"C:\Test\Domus1000.mdb");
+        if (product == DomusProduct.DomusErp)
         {
             SetText("Server", @"TESTSERVER");
             Get<CheckBox>("WindowsAuthentication").IsChecked = false;
@@ -1663,7 +1663,7 @@ public sealed partial class MainForm : Window
         LoadProfile(microsoftPath);
         var microsoftSaved = ProfileFiles.Load(microsoftPath);
         microsoftSaved.Validate(product, true, true, true);
-        if (microsoftSaved.Outlook.Provider != OutlookProvider.Graph ||
+        if (microsoftSaved.Outlook.Provider != OutlookProvider.Microsoft365 ||
             microsoftSaved.Outlook.Graph.AccountId != "DEMO-KONTO" ||
             microsoftSaved.Outlook.Graph.ContactsFolderId != "DEMO-ONLINE-KONTAKTE" ||
             microsoftSaved.Outlook.ContactsFolderEntryId != "Kontakt-Testkennung" ||
@@ -1854,14 +1854,14 @@ public sealed partial class MainForm : Window
         if (!testMode)
             throw new InvalidOperationException("Handbuchbilder benötigen den isolierten Vorschaumodus.");
         Directory.CreateDirectory(directory);
-        var prefix = product == DomusProduct.Immo6 ? "domus-erp" : "domus-1000";
+        var prefix = product == DomusProduct.DomusErp ? "domus-erp" : "domus-1000";
         SetText("Id", "beispielverwaltung-outlook");
         SetText("SourceInstanceId", "Beispielverwaltung");
         profileLabel.Text = @"C:\Beispielverwaltung\Profile\verwaltung.json";
         SetText("StateDirectory", @"C:\Beispielverwaltung\Status");
         SetText("LogDirectory", @"C:\Beispielverwaltung\Protokolle");
-        SetText("Database", product == DomusProduct.Immo6 ? "Beispielverwaltung" : @"C:\DOMUS\Beispielverwaltung.mdb");
-        if (product == DomusProduct.Immo6)
+        SetText("Database", product == DomusProduct.DomusErp ? "Beispielverwaltung" : @"C:\DOMUS\Beispielverwaltung.mdb");
+        if (product == DomusProduct.DomusErp)
         {
             SetText("Server", @"SQL-BEISPIEL\DOMUS");
             Get<CheckBox>("WindowsAuthentication").IsChecked = true;
@@ -1872,7 +1872,7 @@ public sealed partial class MainForm : Window
         }
         SetText("DatabaseUser", "Beispielbenutzer");
         Get<PasswordBox>("DatabasePassword").Clear();
-        SetText("ExpectedVersion", product == DomusProduct.Immo6 ? "118" : "Beispielversion");
+        SetText("ExpectedVersion", product == DomusProduct.DomusErp ? "118" : "Beispielversion");
         SetText("OutlookProfile", "Beispielpostfach");
         SetText("ContactEntryId", "BEISPIEL-KONTAKTORDNER");
         SetText("ContactStoreId", "BEISPIEL-POSTFACH");
@@ -1890,9 +1890,9 @@ public sealed partial class MainForm : Window
             calendarFolder.SelectedIndex = 0;
             Get<CheckBox>("AppointmentsEnabled").IsChecked = true;
         }
-        Select("ContactsDirection", SyncDirection.DomusToOutlook);
+        Select("ContactsDirection", SyncDirection.FromHvToOutlook);
         if (SupportsAppointments)
-            Select("AppointmentsDirection", SyncDirection.DomusToOutlook);
+            Select("AppointmentsDirection", SyncDirection.FromHvToOutlook);
         logEntries.Add(new LogEntry("09:00:00", "Beispielansicht für das Benutzerhandbuch. Es wurden keine Verbindungen gestartet."));
         logEntries.Add(new LogEntry("09:00:01", "Kostenlose Ausgabe: bis zu 50 verwaltete Kontakte insgesamt."));
         logEntries.Add(new LogEntry("09:00:02", "Nach der Einrichtung zuerst einen Testlauf ausführen und die Meldungen prüfen."));
@@ -1909,7 +1909,7 @@ public sealed partial class MainForm : Window
         PrepareMicrosoftDemo();
         tabs.SelectedIndex = 2;
         CapturePreview(this, Path.Combine(directory, prefix + "-microsoft365.png"));
-        if (product == DomusProduct.Immo6)
+        if (product == DomusProduct.DomusErp)
         {
             var licenseCaptureDialog = new LicenseDialog(Path.Combine(directory, "lizenz-demo"));
             ShowPreview(licenseCaptureDialog, this, () =>
@@ -1932,7 +1932,7 @@ public sealed partial class MainForm : Window
         SetText("GraphUserName", microsoftAccount.UserName);
         // Selecting the provider clears the folder list while not loading, so the example folder
         // is added to the combo directly afterwards.
-        Select("OutlookProvider", OutlookProvider.Graph);
+        Select("OutlookProvider", OutlookProvider.Microsoft365);
         var contactFolder = Get<ComboBox>("ContactFolder");
         contactFolder.Items.Clear();
         contactFolder.Items.Add(new FolderChoice(@"Microsoft 365 / Kontakte / DOMUS Beispiel", graphFolderId, microsoftAccount.UserId, true));
@@ -1959,6 +1959,25 @@ public sealed partial class MainForm : Window
         // The second pass runs at ContextIdle, after pending layout and render work, so sizes are
         // final before checking or capturing.
         window.Dispatcher.Invoke(() => window.UpdateLayout(), System.Windows.Threading.DispatcherPriority.ContextIdle);
+    }
+
+    /// <summary>
+    /// Lays the window out, checks that no text or button is cut off, then writes it as a PNG at
+    /// the screen's resolution.
+    /// </summary>
+    private static void CapturePreview(Window window, string path)
+    {
+        UpdatePreviewLayout(window);
+        CheckLayout(window);
+        var dpi = VisualTreeHelper.GetDpi(window);
+        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(
+            (int)Math.Ceiling(window.ActualWidth * dpi.DpiScaleX), (int)Math.Ceiling(window.ActualHeight * dpi.DpiScaleY),
+            dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
+        bitmap.Render(window);
+        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+        using var stream = File.Create(path);
+        encoder.Save(stream);
     }
 
     private static void CheckLayout(DependencyObject visual)
