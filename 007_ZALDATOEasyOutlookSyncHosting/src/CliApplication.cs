@@ -242,6 +242,12 @@ public static class CliApplication
             WriteError(exception.Message);
             return ExitCodes.InvalidConfiguration;
         }
+        catch (System.Data.Common.DbException exception)
+        {
+            // A missing database, table or column is a setting to correct, not a sync failure.
+            WriteError("Die DOMUS-Datenbank ist nicht erreichbar oder passt nicht zur Zuordnung: " + exception.Message);
+            return ExitCodes.InvalidConfiguration;
+        }
         catch (InvalidOperationException exception)
         {
             WriteError(exception.Message);

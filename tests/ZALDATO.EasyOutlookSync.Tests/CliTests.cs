@@ -98,4 +98,22 @@ public sealed class CliTests
         using (ProfileLock.Acquire(Path.Combine(cli.Directory, "state", "test.lock")))
             Assert.Equal(ExitCodes.AlreadyRunning, (await cli.RunAsync(DomusProduct.DomusErp, "--profile", profile, "--discard-pending", "x")).ExitCode);
     }
+
+    [Theory]
+    [InlineData(DomusProduct.Domus1000, "domus1000.sql", "Provider=Microsoft.ACE.OLEDB.12.0;Data Source={0}/sample.db", "1000.25.1")]
+    [InlineData(DomusProduct.DomusErp, "domus-erp.sql", "Data Source={0};Initial Catalog=sample", "4.0.1200")]
+    public async Task ProbeDatabaseReportsTheVersionAndRefusesAnotherOrAMissingDatabase(DomusProduct product, string script, string connection, string version)
+    {
+        using var cli = new CliRun();
+        Environment.SetEnvironmentVariable("EOS_TEST_CONNECTION", string.Format(connection, cli.Directory));
+        var profile = cli.Profile(product);
+        Assert.Equal(ExitCodes.InvalidConfiguration, (await cli.RunAsync(product, "--profile", profile, "--probe-database")).ExitCode);
+        DatabaseEndpointTests.Create(script, Path.Combine(cli.Directory, "sample.db"));
+        var (exitCode, lines) = await cli.RunAsync(product, "--profile", profile, "--probe-database");
+        Assert.Equal(ExitCodes.Success, exitCode);
+        Assert.Equal(version, lines.Single(x => x.GetProperty("Code").GetString() == "database-verified").GetProperty("Details").GetProperty("Version").GetString());
+        var expectingOther = cli.Profile(product, "", "other.json");
+        File.WriteAllText(expectingOther, File.ReadAllText(expectingOther).Replace("\"EOS_TEST_CONNECTION\"", "\"EOS_TEST_CONNECTION\", \"ExpectedVersion\": \"0.9\""));
+        Assert.Equal(ExitCodes.InvalidConfiguration, (await cli.RunAsync(product, "--profile", expectingOther, "--probe-database")).ExitCode);
+    }
 }

@@ -13,15 +13,21 @@ public sealed class DatabaseEndpointTests
 
     private string Sample(string script, string file)
     {
+        var path = Path.Combine(folder, file);
+        Create(script, path);
+        return path;
+    }
+
+    /// <summary>Creates a sample database file from its script in stubs/.</summary>
+    internal static void Create(string script, string path)
+    {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", script))) root = Path.GetDirectoryName(root)!;
-        var path = Path.Combine(folder, file);
         using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = File.ReadAllText(Path.Combine(root, "stubs", script));
         command.ExecuteNonQuery();
-        return path;
     }
 
     private DomusErpEndpoint Erp()
