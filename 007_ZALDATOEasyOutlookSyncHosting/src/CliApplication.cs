@@ -85,10 +85,10 @@ public static class CliApplication
                 throw new ProfileException("Das ausgewählte Profil gehört zum anderen DOMUS-System.");
             }
             ProfileFiles.ResolvePaths(profile, profilePath);
-            // Sign-in, sign-out and the database probe need neither target folders nor a
-            // confirmed account; the folder listing needs the account but no folder yet.
-            var outlookReady = cli.Command is not ("microsoft-login" or "microsoft-logout" or "probe-database");
-            profile.Validate(product, true, outlookReady && cli.Command != "list-folders", outlookReady);
+            // Sign-in, sign-out, the database probe and the offline validation need no confirmed
+            // account; those but the validation and the folder listing need no target folder.
+            var needsFolders = cli.Command is not ("microsoft-login" or "microsoft-logout" or "probe-database" or "list-folders");
+            profile.Validate(product, true, needsFolders, needsFolders && cli.Command != "validate");
             // Logout runs before the log, the lock and the Outlook setup, so it leaves no run log
             // and needs no sign-in.
             if (cli.Command == "microsoft-logout")
