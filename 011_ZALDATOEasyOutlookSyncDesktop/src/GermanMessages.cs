@@ -22,10 +22,8 @@ public static class GermanMessages
             "folders" => $"{(details.ValueKind == JsonValueKind.Array ? details.GetArrayLength() : 0)} Outlook-Ordner und Bereiche gelesen.",
             "probe" => "Verbindung geprüft: " + Text(details, "Source") + (Text(details, "Mailbox") is { Length: > 0 } mailbox ? " · " + mailbox : ""),
             "database-verified" => "Datenbank geprüft. Version: " + Text(details, "Version"),
-            "outlook-verified" => "Outlook-Ziel geprüft.",
             "item" => Item(details),
             "microsoft365-migration" => $"Übernahme nach Microsoft 365{(Text(details, "Preview") == "true" ? " (Prüfung)" : "")}: {Text(details, "Contacts")} Kontaktzuordnungen{(Text(details, "Completed") == "true" ? " übernommen." : ".")}",
-            "microsoft-login" => "Microsoft-Anmeldung bestätigt: " + Text(details, "UserName"),
             var code => code + ": " + (message.Length > 0 ? message : details.ValueKind == JsonValueKind.Undefined ? "" : details.GetRawText())
         };
     }
