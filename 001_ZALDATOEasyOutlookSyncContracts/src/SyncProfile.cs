@@ -83,7 +83,8 @@ public sealed class DatabaseOptions
     public string ConnectionStringEnvironmentVariable { get; init; } = "";
     public string CredentialFile { get; init; } = "";
     public string ExpectedVersion { get; init; } = "";
-    public string TimeZoneId { get; init; } = "Europe/Berlin";
+    // The Windows id, as the desktop lists the zones; .NET finds it on other systems too.
+    public string TimeZoneId { get; init; } = "W. Europe Standard Time";
     public string SqlSchema { get; init; } = "dbo";
     public int CommandTimeoutSeconds { get; init; } = 30;
     public Dictionary<string, int> ErpCommunicationTypes { get; init; } = new(StringComparer.Ordinal);

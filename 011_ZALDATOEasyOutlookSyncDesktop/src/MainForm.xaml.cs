@@ -792,9 +792,7 @@ public sealed partial class MainForm : Window
             SetText("LogDirectory", profile.LogDirectory);
             // Select throws a ProfileException when the stored value is not in the list, for
             // example a time zone id unknown on this machine.
-            // Profiles default to IANA ids ("Europe/Berlin"), while Windows lists its own ids, so
-            // the stored id is looked up in the list's form.
-            Select("TimeZone", OperatingSystem.IsWindows() && TimeZoneInfo.TryConvertIanaIdToWindowsId(profile.Database.TimeZoneId, out var windowsZone) ? windowsZone : profile.Database.TimeZoneId);
+            Select("TimeZone", profile.Database.TimeZoneId);
             // Values are clamped into the ranges NumberValue accepts, so a loaded profile can be
             // saved again. Example: 0 becomes 1 and 100000 becomes 86400.
             SetNumber("Timeout", Math.Clamp(profile.TimeoutSeconds, 1, 86_400));
