@@ -63,9 +63,6 @@ public sealed class MicrosoftJobTests
     private static async Task<string> SignIn(CliRun cli, DomusProduct product)
     {
         (await Http.PostAsync("https://login.microsoftonline.com/_standin/reset", null)).EnsureSuccessStatusCode();
-        // GetFolderPath answers "" for a missing folder on Linux, and the token cache and quota
-        // ledger would then land in the working directory, shared by every test.
-        Directory.CreateDirectory(Path.Combine(cli.Directory, "user-data"));
         var erp = product == DomusProduct.DomusErp;
         DatabaseEndpointTests.Create(erp ? "domus-erp.sql" : "domus1000.sql", Path.Combine(cli.Directory, "sample.db"));
         Environment.SetEnvironmentVariable("EOS_TEST_CONNECTION", erp ? $"Data Source={cli.Directory};Initial Catalog=sample" : $"Provider=Microsoft.ACE.OLEDB.12.0;Data Source={cli.Directory}/sample.db");
