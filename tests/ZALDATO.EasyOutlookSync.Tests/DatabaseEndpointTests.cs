@@ -6,10 +6,12 @@ using ZALDATO.EasyOutlookSync.DomusErp;
 namespace ZALDATO.EasyOutlookSync.Tests;
 
 /// <summary>Both DOMUS endpoints on fresh sample databases made from the scripts in stubs/.</summary>
-public sealed class DatabaseEndpointTests
+public sealed class DatabaseEndpointTests : IDisposable
 {
     private static readonly SourceLink Link = new("test", "outlook-1");
     private readonly string folder = Directory.CreateTempSubdirectory("eos-db-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
 
     private string Sample(string script, string file)
     {
