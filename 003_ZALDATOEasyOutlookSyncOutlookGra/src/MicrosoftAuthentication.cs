@@ -32,7 +32,7 @@ public sealed class MicrosoftAuthentication
     public MicrosoftAuthentication(GraphOptions options, string? directory = null)
     {
         options.Validate(false); this.options = options;
-        string root = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalriRo", "EasyOutlookSync", "Microsoft365");
+        string root = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "JalriRo", "EasyOutlookSync", "Microsoft365");
         // Guid.Parse rejects a non-GUID client ID, and "N" normalises it. A braced upper-case ID
         // and its plain lower-case form name the same 32-hex-digit file.
         cachePath = Path.Combine(root, Guid.Parse(options.ClientId).ToString("N") + ".msal");

@@ -54,7 +54,7 @@ public static class UserLicenseVerifier
 public sealed class UserLicenseStore
 {
     private readonly string directory;
-    public static string DefaultDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalriRo", "EasyOutlookSync", "Licensing");
+    public static string DefaultDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "JalriRo", "EasyOutlookSync", "Licensing");
     public UserLicenseStore(string? directory = null) => this.directory = Path.GetFullPath(directory ?? DefaultDirectory);
     /// <summary>
     /// A missing file counts as the free edition (empty key); a stored file without a key is an

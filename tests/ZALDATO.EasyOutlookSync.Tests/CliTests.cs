@@ -17,9 +17,8 @@ public sealed class CliRun : IDisposable
     public CliRun()
     {
         // Licence, quota ledger and token cache stay in this test's own folder.
-        // .NET ignores an XDG folder that does not exist yet.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Directory.CreateDirectory(Path.Combine(Directory, "user-data")).FullName);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Directory.CreateDirectory(Path.Combine(Directory, "user-config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Directory, "user-data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Directory, "user-config"));
     }
 
     public string Profile(DomusProduct product, string json = "", string name = "profile.json")

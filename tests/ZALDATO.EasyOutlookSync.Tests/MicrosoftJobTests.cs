@@ -17,6 +17,7 @@ public sealed class MicrosoftJobTests
 {
     // Ids of the stand-in's mailbox (stubs/graph-mailbox.json).
     private const string Beispiel = "AAMkAGI2JZS2qS6_scMxLet9AcAV-5Xp--m9e8a1J68HgT7HuRA";
+    private const string Kontakte = "AAMkAGI2JrJdRXWXp7BGP5Yg9mbdEKosQ3OlBZZ8fI1wkiotbs4";
     private const string UserId = "2b7e1c4d-9a3f-4e8b-8c6d-5f0a1b2c3d4e";
     private const string ClaraClassicId = "00000000A1B2C3D4E5F60718293A4B5C6D7E8F900700B1C2D3E4F5061728394A5B6C7D8E9F00000000010E0000";
     private const string DieterClassicId = "00000000A1B2C3D4E5F60718293A4B5C6D7E8F900700B1C2D3E4F5061728394A5B6C7D8E9F00000000010F0000";
@@ -244,6 +245,31 @@ public sealed class MicrosoftJobTests
         Assert.Equal(50, Count(lines, "Created"));
         Assert.Equal(50, (await Folder()).Count(x => Property(x, ScopeProperty) is not null));
         Assert.Equal(records, (await Domus(DomusProduct.Domus1000)).Count);
+    }
+
+    [Fact]
+    public async Task FreeEditionCountsRunsFromEveryWorkingDirectoryInOneLedger()
+    {
+        // CliRun's per-user data folder does not exist yet.
+        using var cli = new CliRun();
+        var path = await SignIn(cli, DomusProduct.Domus1000);
+        var second = Directory.CreateDirectory(Path.Combine(cli.Directory, "zweites")).FullName;
+        DatabaseEndpointTests.Create("domus1000.sql", Path.Combine(second, "sample.db"));
+        Sql(cli.Directory, "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n WHERE i < 35) INSERT INTO Adressen (AdressNr, Name) SELECT i, 'Mieter ' || i FROM n");
+        Sql(second, "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n WHERE i < 25) INSERT INTO Adressen (AdressNr, Name) SELECT i, 'Mieter ' || i FROM n");
+        var secondPath = Path.Combine(second, "profile.json");
+        File.Copy(path, secondPath);
+        Edit(secondPath, x => x["Outlook"]!["Graph"]!["ContactsFolderId"] = Kontakte);
+        var previous = Environment.CurrentDirectory;
+        try
+        {
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(cli.Directory, "a")).FullName;
+            Assert.Equal(ExitCodes.Success, (await cli.RunAsync(DomusProduct.Domus1000, "--profile", path, "--once")).ExitCode);
+            Environment.SetEnvironmentVariable("EOS_TEST_CONNECTION", $"Provider=Microsoft.ACE.OLEDB.12.0;Data Source={second}/sample.db");
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(cli.Directory, "b")).FullName;
+            Assert.Equal(ExitCodes.InvalidConfiguration, (await cli.RunAsync(DomusProduct.Domus1000, "--profile", secondPath, "--once")).ExitCode);
+        }
+        finally { Environment.CurrentDirectory = previous; }
     }
 
     [Fact]
