@@ -15,7 +15,6 @@ public static class GermanMessages
         return Text(value, "Code") switch
         {
             "error" => "Fehler: " + message,
-            "warning" => "Hinweis: " + message,
             "info" => message,
             "done" => Text(details, "Ok") == "false" ? "Vorgang mit Fehlern beendet." : "Vorgang abgeschlossen.",
             "summary" => $"Ergebnis{(Text(details, "DryRun") == "true" ? " des Testlaufs" : "")}: {Text(details, "SourceRead")} DOMUS-Datensätze und {Text(details, "TargetRead")} Outlook-Einträge gelesen, {Text(details, "Created")} angelegt, {Text(details, "Updated")} aktualisiert, {Text(details, "Unchanged")} unverändert, {Text(details, "Skipped")} übersprungen, {Text(details, "Conflicts")} Konflikte, {Text(details, "Failed")} Fehler.",

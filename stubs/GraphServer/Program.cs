@@ -4,7 +4,7 @@
 // what MSAL asks for in an interactive sign-in: instance discovery, authorize (this server posts
 // the result to the loopback redirect_uri, as a browser would) and the token grants. Tokens are
 // JWT-shaped but unsigned; Graph checks only that a bearer token is present.
-// Usage: GraphServer <mailbox.json> <cert.pem> <key.pem> [port]
+// Usage: GraphServer <mailbox.json> <cert.pem> <key.pem>
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -15,7 +15,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
-if (args.Length < 3) { Console.Error.WriteLine("usage: GraphServer <mailbox.json> <cert.pem> <key.pem> [port]"); return 2; }
+if (args.Length < 3) { Console.Error.WriteLine("usage: GraphServer <mailbox.json> <cert.pem> <key.pem>"); return 2; }
 var mailbox = new Mailbox();
 mailbox.Load(args[0]);
 var codes = new ConcurrentDictionary<string, Grant>();
@@ -23,7 +23,7 @@ var gate = new SemaphoreSlim(1);
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var certificate = X509Certificate2.CreateFromPemFile(args[1], args[2]);
-builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, args.Length > 3 ? int.Parse(args[3]) : 443, l => l.UseHttps(certificate)));
+builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 443, l => l.UseHttps(certificate)));
 var app = builder.Build();
 const string Graph = "https://graph.microsoft.com/v1.0/", Login = "https://login.microsoftonline.com/";
 string[] known = ["$select", "$expand", "$filter", "$top", "$skip"];
@@ -112,7 +112,7 @@ app.MapGet("/common/discovery/instance", (HttpRequest r) => Json(new JsonObject
 app.MapGet("/{tenant}/v2.0/.well-known/openid-configuration", (string tenant) => Json(new JsonObject
 {
     ["issuer"] = Login + (tenant is "common" or "organizations" ? "{tenantid}" : tenant) + "/v2.0", ["authorization_endpoint"] = Login + tenant + "/oauth2/v2.0/authorize",
-    ["token_endpoint"] = Login + tenant + "/oauth2/v2.0/token", ["response_modes_supported"] = new JsonArray("query", "form_post"), ["response_types_supported"] = new JsonArray("code")
+    ["token_endpoint"] = Login + tenant + "/oauth2/v2.0/token", ["response_modes_supported"] = new JsonArray("form_post"), ["response_types_supported"] = new JsonArray("code")
 }));
 app.MapGet("/{tenant}/oauth2/v2.0/authorize", async (HttpRequest r, string tenant) =>
 {
@@ -126,11 +126,10 @@ app.MapGet("/{tenant}/oauth2/v2.0/authorize", async (HttpRequest r, string tenan
     else
     {
         var code = UrlToken(RandomNumberGenerator.GetBytes(32));
-        codes[code] = new(q["client_id"].ToString(), redirect, q["code_challenge"].ToString(), q["code_challenge_method"].ToString(), q["nonce"].ToString());
+        codes[code] = new(q["client_id"].ToString(), redirect, q["code_challenge"].ToString(), q["nonce"].ToString());
         fields["code"] = code;
         fields["client_info"] = ClientInfo();
     }
-    if (q["response_mode"] != "form_post") return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + string.Join("&", fields.Select(x => x.Key + "=" + Uri.EscapeDataString(x.Value ?? ""))));
     // form_post: a browser would post this form to the redirect address; this server does it.
     using var http = new HttpClient(new SocketsHttpHandler { UseProxy = false });
     using var answer = await http.PostAsync(redirect, new FormUrlEncodedContent(fields));
@@ -147,7 +146,7 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpRequest r, string tenant) 
             if (!codes.TryRemove(form["code"].ToString(), out var grant) || grant.ClientId != clientId || grant.RedirectUri != form["redirect_uri"])
                 return TokenError("invalid_grant", "AADSTS70008: the code is unknown, used, or for another client or redirect address.");
             var verifier = form["code_verifier"].ToString();
-            if (grant.Challenge.Length > 0 && grant.Challenge != (grant.Method == "S256" ? UrlToken(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))) : verifier))
+            if (grant.Challenge.Length > 0 && grant.Challenge != UrlToken(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))))
                 return TokenError("invalid_grant", "AADSTS501481: the code_verifier does not match the code_challenge.");
             nonce = grant.Nonce;
             break;
@@ -233,7 +232,7 @@ static string? UrlTokenHex(string s)
     try { return Convert.ToHexString(FromUrlToken(s[..^1])); } catch (FormatException) { return null; }
 }
 
-sealed record Grant(string ClientId, string RedirectUri, string Challenge, string Method, string Nonce);
+sealed record Grant(string ClientId, string RedirectUri, string Challenge, string Nonce);
 sealed class GraphError(int status, string code, string message) : Exception(message) { public int Status => status; public string Code => code; }
 
 /// <summary>One mailbox: its user, folder tree and contacts, loaded from the data file.</summary>
