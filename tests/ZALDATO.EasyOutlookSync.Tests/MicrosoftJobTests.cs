@@ -104,14 +104,19 @@ public sealed class MicrosoftJobTests
         return OutlookIdentity.Binding(profile, Source(profile.Product).Identity, target(profile));
     }
 
-    private static void Sql(string directory, string sql)
+    private static void Sql(string directory, string sql, params (string Name, object Value)[] values)
     {
         using var connection = new SqliteConnection($"Data Source={Path.Combine(directory, "sample.db")};Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
+        foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value);
         command.ExecuteNonQuery();
     }
+
+    /// <summary>Adds the addresses 10 to <paramref name="last"/> ("Mieter 10", ...) to the sample DOMUS 1000 database.</summary>
+    private static void AddTenants(string directory, int last)
+        => Sql(directory, "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n WHERE i < $last) INSERT INTO Adressen (AdressNr, Name) SELECT i, 'Mieter ' || i FROM n", ("$last", last));
 
     private static IEnumerable<JsonElement> Lines(List<JsonElement> lines, string code) => lines.Where(x => x.GetProperty("Code").GetString() == code);
     private static JsonElement Details(List<JsonElement> lines, string code) => Lines(lines, code).Single().GetProperty("Details");
@@ -230,7 +235,7 @@ public sealed class MicrosoftJobTests
     {
         using var cli = new CliRun();
         var path = await SignIn(cli, DomusProduct.Domus1000);
-        Sql(cli.Directory, "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n WHERE i < 59) INSERT INTO Adressen (AdressNr, Name) SELECT i, 'Mieter ' || i FROM n");
+        AddTenants(cli.Directory, 59);
         var records = (await Domus(DomusProduct.Domus1000)).Count;
         var (exitCode, lines) = await cli.RunAsync(DomusProduct.Domus1000, "--profile", path, "--once");
         Assert.Equal(ExitCodes.InvalidConfiguration, exitCode);
@@ -255,8 +260,8 @@ public sealed class MicrosoftJobTests
         var path = await SignIn(cli, DomusProduct.Domus1000);
         var second = Directory.CreateDirectory(Path.Combine(cli.Directory, "zweites")).FullName;
         DatabaseEndpointTests.Create("domus1000.sql", Path.Combine(second, "sample.db"));
-        Sql(cli.Directory, "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n WHERE i < 35) INSERT INTO Adressen (AdressNr, Name) SELECT i, 'Mieter ' || i FROM n");
-        Sql(second, "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n WHERE i < 25) INSERT INTO Adressen (AdressNr, Name) SELECT i, 'Mieter ' || i FROM n");
+        AddTenants(cli.Directory, 35);
+        AddTenants(second, 25);
         var secondPath = Path.Combine(second, "profile.json");
         File.Copy(path, secondPath);
         Edit(secondPath, x => x["Outlook"]!["Graph"]!["ContactsFolderId"] = Kontakte);
