@@ -56,9 +56,10 @@ public sealed class GraphOutlookEndpoint : IOutlookEndpoint, IAsyncDisposable
         if (String.IsNullOrWhiteSpace(options.ContactsFolderId))
             throw new ProfileException("Bitte einen Microsoft-365-Kontaktordner auswählen.");
         var response = await transport.SendAsync(HttpMethod.Get, "me/contactFolders/" + Uri.EscapeDataString(options.ContactsFolderId) + "?$select=id,displayName", null, token);
-        folderId = GraphContactMapping.Text(response, "id");
-        if (folderId.Length == 0)
+        var id = GraphContactMapping.Text(response, "id");
+        if (id.Length == 0)
             throw new ProfileException("Microsoft Graph lieferte keinen eindeutigen Kontaktordner.");
+        folderId = id;
     }
 
     public async Task<IReadOnlyList<OutlookFolderInfo>> ListFoldersAsync(CancellationToken cancellationToken)
