@@ -1090,16 +1090,16 @@ public sealed partial class MainForm : Window
             // be raised from any thread.
             var result = await CliRunner.RunAsync(product, profilePath, command, preview,
                 value => Dispatcher.InvokeAsync(() => AppendLog(GermanMessages.Event(value))), cancellation.Token);
-            if (command == "list-folders" && result.ExitCode == 0)
+            if (command == "list-folders" && result.ExitCode == ExitCodes.Success)
             {
                 // FillFolders may resolve display paths for the saved folder ids. Saving again
                 // keeps those names in the profile.
                 FillFolders(result.Events);
                 SaveProfile();
             }
-            if (command is "microsoft-login" or "microsoft-logout" && result.ExitCode == 0)
+            if (command is "microsoft-login" or "microsoft-logout" && result.ExitCode == ExitCodes.Success)
                 Fill(ProfileFiles.Load(this.profilePath!));
-            if (command == "probe-database" && result.ExitCode == 0)
+            if (command == "probe-database" && result.ExitCode == ExitCodes.Success)
             {
                 // Only the last "database-verified" event counts. Its Details.Version becomes the
                 // expected version and is saved right away.
@@ -1110,10 +1110,10 @@ public sealed partial class MainForm : Window
                     SaveProfile();
                 }
             }
-            status.Text = result.ExitCode == 0
+            status.Text = result.ExitCode == ExitCodes.Success
                 ? (preview ? "Testlauf erfolgreich. Es wurden keine Fachdaten geändert." : "Vorgang erfolgreich abgeschlossen.")
                 : "Vorgang beendet. Bitte die Meldungen im Protokoll prüfen.";
-            if (command == "list-folders" && result.ExitCode == 0)
+            if (command == "list-folders" && result.ExitCode == ExitCodes.Success)
             {
                 // Entries with a warning are areas that could not be fully read; only entries with
                 // an entry id count as loaded folders.
@@ -1121,7 +1121,7 @@ public sealed partial class MainForm : Window
                 status.Text = $"{availableFolders.Count(x => x.EntryId.Length > 0)} Outlook-Ordner geladen." +
                     (unavailable > 0 ? $" {unavailable} Bereiche waren nicht vollständig zugänglich; die übrigen Ordner stehen zur Auswahl." : "");
             }
-            if (result.ExitCode != 0)
+            if (result.ExitCode != ExitCodes.Success)
                 tabs.SelectedIndex = tabs.Items.Count - 1;
         }
         catch (OperationCanceledException)
