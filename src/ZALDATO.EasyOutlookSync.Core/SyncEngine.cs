@@ -50,7 +50,7 @@ public sealed class SyncEngine
                 if(!InTrialSelection(kind,item.Id,null) || !InScope(item)) { summary.Skipped++; continue; }
                 // Blocked items were already counted by RecoverAsync, so they do not add to
                 // Skipped.
-                if(blocked.Item1.Contains(item.Id)) { continue; }
+                if(blocked.Sources.Contains(item.Id)) { continue; }
                 var entry=state.Entries.SingleOrDefault(x=>x.Kind==kind&&x.SourceId==item.Id);
                 SyncItem? other;
                 if(entry!=null)
@@ -74,18 +74,18 @@ public sealed class SyncEngine
                 }
                 // The target is marked handled before the checks, so a rejected pair is not
                 // treated as an orphan later.
-                if(other!=null){handled.Add(other.Id); if(state.Entries.Any(x=>x.Kind==kind&&x.TargetId==other.Id&&x.SourceId!=item.Id)) { Conflict("association-collision","Der Outlook-Eintrag ist bereits einem anderen DOMUS-Datensatz zugeordnet.",item,other);continue; } if(blocked.Item2.Contains(other.Id))continue; if(other.Link!=null&&other.Link!=new SourceLink(scope,item.Id)) { Conflict("foreign-link","Der Outlook-Eintrag gehört zu einem anderen Synchronisationsbereich.",item,other);continue; }}
+                if(other!=null){handled.Add(other.Id); if(state.Entries.Any(x=>x.Kind==kind&&x.TargetId==other.Id&&x.SourceId!=item.Id)) { Conflict("association-collision","Der Outlook-Eintrag ist bereits einem anderen DOMUS-Datensatz zugeordnet.",item,other);continue; } if(blocked.Targets.Contains(other.Id))continue; if(other.Link!=null&&other.Link!=new SourceLink(scope,item.Id)) { Conflict("foreign-link","Der Outlook-Eintrag gehört zu einem anderen Synchronisationsbereich.",item,other);continue; }}
                 await SynchronizePairAsync(item,other,entry);
             }
             foreach (var other in targets.Values.Where(x=>!handled.Contains(x.Id)))
             {
                 token.ThrowIfCancellationRequested();
                 if(!InTrialSelection(kind,null,other.Id)) { summary.Skipped++; continue; }
-                if(blocked.Item2.Contains(other.Id))continue;
-                var e=state.Entries.SingleOrDefault(x=>x.Kind==kind&&x.TargetId==other.Id);
+                if(blocked.Targets.Contains(other.Id))continue;
+                var entry=state.Entries.SingleOrDefault(x=>x.Kind==kind&&x.TargetId==other.Id);
                 // A mapped target whose source still exists was handled or skipped in the first
                 // pass, so it is passed over silently here.
-                if(e!=null) { if(!sources.ContainsKey(e.SourceId)) Fail("source-missing","Der zugeordnete DOMUS-Datensatz fehlt. Er wird nicht neu angelegt.",null,other); continue; }
+                if(entry!=null) { if(!sources.ContainsKey(entry.SourceId)) Fail("source-missing","Der zugeordnete DOMUS-Datensatz fehlt. Er wird nicht neu angelegt.",null,other); continue; }
                 if(other.Link!=null) { if(other.Link.Scope==scope && !sources.ContainsKey(other.Link.SourceId)) Fail("source-missing","Der verknüpfte DOMUS-Datensatz fehlt. Er wird nicht neu angelegt.",null,other); else summary.Skipped++; continue; }
                 if(other.LegacySourceId!=null){summary.Skipped++;Emit("legacy-unadopted","Die Altkennung benötigt einen eindeutigen Quelldatensatz und die aktivierte Altbestandsübernahme.",null,other);continue;}
                 // Unlinked targets create new source records only when the direction is
@@ -104,23 +104,23 @@ public sealed class SyncEngine
     {
         if(item.UnsupportedReason!=null||other?.UnsupportedReason!=null){Fail("unsupported-item",item.UnsupportedReason??other!.UnsupportedReason,item,other);return;}
         if(other==null) { await WriteAsync(WriteSide.Target,item,null); return; }
-        var source=ItemHash.Content(item); var destination=ItemHash.Content(other);
+        var sourceHash=ItemHash.Content(item); var targetHash=ItemHash.Content(other);
         if(profile.Options(item.Kind).Direction==SyncDirection.FromHvToOutlook)
         {
             // In one-way mode any drift from the stored hashes, including an edit on the target
             // side, rewrites the target from the source.
-            if(entry==null||source!=entry.SourceHash||destination!=entry.TargetHash)await WriteAsync(WriteSide.Target,item,other);else await RememberAsync(item,other,true);return;
+            if(entry==null||sourceHash!=entry.SourceHash||targetHash!=entry.TargetHash)await WriteAsync(WriteSide.Target,item,other);else await RememberAsync(item,other,true);return;
         }
         // Equal content is recorded without writing, even for a pair that has never been seen
         // before.
-        if(source==destination) { await RememberAsync(item,other,true);return; }
+        if(sourceHash==targetHash) { await RememberAsync(item,other,true);return; }
         // With no stored baseline, neither side can be identified as the one that changed, so the
         // initial policy decides.
         if(entry==null) { await ApplyPolicyAsync(profile.InitialConflictPolicy,item,other,"initial-conflict");return; }
         // This is a three-way comparison against the last synced hashes. If only the source moved,
         // the target is overwritten. If only the target moved, the source is overwritten. If both
         // moved, the conflict policy applies.
-        bool sourceChanged=source!=entry.SourceHash,targetChanged=destination!=entry.TargetHash;
+        bool sourceChanged=sourceHash!=entry.SourceHash,targetChanged=targetHash!=entry.TargetHash;
         if(!sourceChanged&&!targetChanged) await RememberAsync(item,other,true);
         else if(sourceChanged&&!targetChanged) await WriteAsync(WriteSide.Target,item,other);
         else if(!sourceChanged&&targetChanged) await WriteAsync(WriteSide.Source,item,other);
@@ -250,7 +250,7 @@ public sealed class SyncEngine
         state.Entries.RemoveAll(x=>x.Kind==item.Kind&&x.SourceId==item.Id);
         state.Entries.Add(new SyncEntry(item.Kind,item.Id,other.Id,sourceHash??ItemHash.Content(item),targetHash??ItemHash.Content(other)));
     }
-    private async Task<(HashSet<string>,HashSet<string>)> RecoverAsync(EntityKind kind,Dictionary<string,SyncItem> sources,Dictionary<string,SyncItem> targets)
+    private async Task<(HashSet<string> Sources,HashSet<string> Targets)> RecoverAsync(EntityKind kind,Dictionary<string,SyncItem> sources,Dictionary<string,SyncItem> targets)
     {
         var blockedSource=new HashSet<string>(StringComparer.Ordinal);var blockedTarget=new HashSet<string>(StringComparer.Ordinal);
         var intents=state.Pending.Where(x=>x.Kind==kind).ToArray();
@@ -289,11 +289,11 @@ public sealed class SyncEngine
                     await store.SaveAsync(state,token);continue;
                 }
             }
-            else if(intent.SourceId!=null&&sources.TryGetValue(intent.SourceId,out var itemForResult)&&intent.TargetId!=null&&targets.TryGetValue(intent.TargetId,out var itemOnResult))
+            else if(intent.SourceId!=null&&sources.TryGetValue(intent.SourceId,out var sourceItem)&&intent.TargetId!=null&&targets.TryGetValue(intent.TargetId,out var targetItem))
             {
                 // The intent is removed whether or not the source matches. When it does not match,
                 // the pair simply goes through normal comparison.
-                if(ItemHash.Content(itemForResult)==ItemHash.Content(intent.Desired))Upsert(itemForResult,itemOnResult,ItemHash.Content(itemForResult),intent.TargetHash);state.Pending.Remove(intent);if(dryRun)continue;
+                if(ItemHash.Content(sourceItem)==ItemHash.Content(intent.Desired))Upsert(sourceItem,targetItem,ItemHash.Content(sourceItem),intent.TargetHash);state.Pending.Remove(intent);if(dryRun)continue;
                 await store.SaveAsync(state,token);continue;
             }
             // This covers source-side creates, a marker that matches zero or several targets, and

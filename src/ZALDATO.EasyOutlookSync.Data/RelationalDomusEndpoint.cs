@@ -122,13 +122,13 @@ public abstract class RelationalDomusEndpoint : IDomusEndpoint
         var items = rows.Select(row => ToItem(kind, map, row)).ToList();
         if (kind == EntityKind.Contact)
         {
-            var spouses = await RowsAsync(Persons, null, connection, transaction, token,
+            var personRows = await RowsAsync(Persons, null, connection, transaction, token,
                 parentId is null ? null : Persons.ParentColumn!, parentId);
             var mains = items.ToDictionary(x => x.Id, StringComparer.Ordinal);
-            foreach (var spouse in spouses)
+            foreach (var personRow in personRows)
             {
-                var person = ToItem(kind, Persons, spouse);
-                var mainId = Convert.ToString(spouse[Persons.ParentColumn!], CultureInfo.InvariantCulture) ?? "";
+                var person = ToItem(kind, Persons, personRow);
+                var mainId = Convert.ToString(personRow[Persons.ParentColumn!], CultureInfo.InvariantCulture) ?? "";
                 // Persons whose main address was not loaded are dropped, including those whose
                 // main key is zero or negative.
                 if (!mains.TryGetValue(mainId, out var main)) continue;
@@ -213,8 +213,8 @@ public abstract class RelationalDomusEndpoint : IDomusEndpoint
     {
         // Any contact id containing '-' is written through the Persons map. On create, this is
         // rejected below whenever Persons has a parent column.
-        var createPersonIdentity = item.Kind == EntityKind.Contact && item.Id.Contains('-');
-        var map = createPersonIdentity ? Persons : Map(item.Kind);
+        var isPerson = item.Kind == EntityKind.Contact && item.Id.Contains('-');
+        var map = isPerson ? Persons : Map(item.Kind);
         var create = expectedRevision is null;
         if (item.UnsupportedReason is not null) throw new WriteRejectedException(item.UnsupportedReason);
         if (item.Kind == EntityKind.Appointment)
@@ -242,15 +242,15 @@ public abstract class RelationalDomusEndpoint : IDomusEndpoint
             throw new ConcurrencyException("Der DOMUS-Datensatz wurde seit dem Einlesen geändert oder entfernt.");
         }
         if (before?.UnsupportedReason is not null) throw new WriteRejectedException(before.UnsupportedReason);
-        var batchWritable = map.Columns.Where(x => !x.ReadOnly).Select(x => x.Field).ToHashSet(StringComparer.Ordinal);
+        var writable = map.Columns.Where(x => !x.ReadOnly).Select(x => x.Field).ToHashSet(StringComparer.Ordinal);
         foreach (var column in map.Columns.Where(x => x.CombineName))
         {
             // A combined-name column makes the matching FirstName field writable. For example,
             // "SpouseLastName" also allows "SpouseFirstName".
-            batchWritable.Add(column.Field.Replace("LastName", "FirstName", StringComparison.Ordinal));
+            writable.Add(column.Field.Replace("LastName", "FirstName", StringComparison.Ordinal));
         }
-        AllowSupplementFields(batchWritable, item);
-        ValidateReadOnlyFields(item, before, batchWritable);
+        AllowSupplementFields(writable, item);
+        ValidateReadOnlyFields(item, before, writable);
         var fields = new List<(string Column, object? Value, System.Data.DbType Type)>();
         foreach (var column in map.Columns.Where(x => !x.ReadOnly))
         {

@@ -9,7 +9,7 @@ namespace ZALDATO.EasyOutlookSync.Desktop;
 /// </summary>
 public static class ScheduledSyncTask
 {
-    private static readonly XNamespace Task = "http://schemas.microsoft.com/windows/2004/02/mit/task";
+    private static readonly XNamespace TaskNamespace = "http://schemas.microsoft.com/windows/2004/02/mit/task";
 
     /// <summary>
     /// The form "EasyOutlookSync.{product}.{id}" is what the start-up upgrade recognises as this
@@ -26,7 +26,7 @@ public static class ScheduledSyncTask
     public static string Definition(SyncProfile profile, string path, int interval)
     {
         var executable = Executable(profile.Product);
-        XElement E(string name, params object[] content) => new(Task + name, content);
+        XElement E(string name, params object[] content) => new(TaskNamespace + name, content);
         return new XDocument(E("Task", new XAttribute("version", "1.2"),
             E("RegistrationInfo", E("Description", "EasyOutlookSync-Synchronisation für Profil " + profile.Id)),
             E("Triggers", E("TimeTrigger",

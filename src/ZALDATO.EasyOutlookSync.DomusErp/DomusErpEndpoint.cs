@@ -47,12 +47,12 @@ public sealed class DomusErpEndpoint : RelationalDomusEndpoint
             Array.Empty<(object?, DbType)>(), token)).ToDictionary(x => Number(x, "KontaktartLFN"));
         foreach (var (type, field) in communicationFields)
         {
-            var contractualType = CommunicationFieldTypes[field];
+            var expectedTypes = CommunicationFieldTypes[field];
             // Every mapped kind must exist and carry the contact and value type its field expects.
             // Otherwise profile loading fails before any data is read.
             if (!rows.TryGetValue(type, out var row)
-                || Number(row, "KontaktTyp") != contractualType.ContactType
-                || Number(row, "WertTyp") != contractualType.ValueType)
+                || Number(row, "KontaktTyp") != expectedTypes.ContactType
+                || Number(row, "WertTyp") != expectedTypes.ValueType)
                 throw new ProfileException($"Die ERP-Kontaktart {type} für {field} fehlt oder hat einen unpassenden Kontakt-/Werttyp.");
         }
         // Duplicate kind ids would already have made ToDictionary throw above.
@@ -83,24 +83,24 @@ public sealed class DomusErpEndpoint : RelationalDomusEndpoint
         var personAddresses = await QueryAsync(connection, transaction,
             "SELECT [AdresseAPLFN],[AdressenLFN]," + string.Join(",", PersonReferences.Select(x => Quote(x.Column))) + " FROM " + Table("TA0165_AdresseAP"),
             Array.Empty<(object?, DbType)>(), token);
-        var address = addresses.ToDictionary(x => Number(x, "AdressenLFN"));
-        var person = personAddresses.ToDictionary(x => (Parent: Number(x, "AdressenLFN"), Person: Number(x, "AdresseAPLFN")));
-        var dependentAddresses = items.Where(x => !x.Id.Contains('-')).ToDictionary(x => x.Id, StringComparer.Ordinal);
+        var addressRows = addresses.ToDictionary(x => Number(x, "AdressenLFN"));
+        var personRows = personAddresses.ToDictionary(x => (Parent: Number(x, "AdressenLFN"), Person: Number(x, "AdresseAPLFN")));
+        var mainItems = items.Where(x => !x.Id.Contains('-')).ToDictionary(x => x.Id, StringComparer.Ordinal);
         for (var index = 0; index < items.Count; index++)
         {
             var item = items[index];
-            var lookupParent = int.Parse(item.Id.Split('-')[0], CultureInfo.InvariantCulture);
+            var parentId = int.Parse(item.Id.Split('-')[0], CultureInfo.InvariantCulture);
             var isPerson = item.Id.Contains('-');
-            var row = isPerson ? person[(lookupParent, int.Parse(item.Value("PersonId"), CultureInfo.InvariantCulture))] : address[lookupParent];
+            var row = isPerson ? personRows[(parentId, int.Parse(item.Value("PersonId"), CultureInfo.InvariantCulture))] : addressRows[parentId];
             if (isPerson)
             {
-                var first = dependentAddresses[lookupParent.ToString(CultureInfo.InvariantCulture)];
+                var parentItem = mainItems[parentId.ToString(CultureInfo.InvariantCulture)];
                 // A person inherits every address-level title and salutation except the two it has
                 // its own columns for. This relies on PersonReferences reusing the field names
                 // "Title" and "AddressSalutation". The parent address item must be in the same
                 // list, or the dictionary lookup throws.
                 foreach (var reference in AddressReferences.Where(x => !PersonReferences.Any(y => y.Field == x.Field)))
-                    item.Data[reference.Field] = first.Value(reference.Field);
+                    item.Data[reference.Field] = parentItem.Value(reference.Field);
             }
             foreach (var reference in References(item))
             {
@@ -154,9 +154,8 @@ public sealed class DomusErpEndpoint : RelationalDomusEndpoint
             }
             var table = isPerson ? "TA0165_AdresseAP" : "TA0160_Adresse";
             var idColumn = isPerson ? "AdresseAPLFN" : "AdressenLFN";
-            var segments = item.Id.Split('-');
             // The row id is the last Id segment: "17" gives address 17, and "17-3" gives person 3.
-            var rowId = int.Parse(segments[^1], CultureInfo.InvariantCulture);
+            var rowId = int.Parse(item.Id.Split('-')[^1], CultureInfo.InvariantCulture);
             var parameters = new List<(object?, DbType)> { (keyValue, DbType.Int32) };
             var assignments = Quote(reference.Column) + "=@p0";
             // The legacy text column is written together with the key, so both columns stay in
@@ -222,18 +221,18 @@ public sealed class DomusErpEndpoint : RelationalDomusEndpoint
                 // A missing LFN reads as 0. Only the first name line then falls back to the
                 // free-text Anschrift column.
                 var salutation = salutations.GetValueOrDefault(Number(row, "Anschrift" + index + "LFN"), index == 1 ? RowText(row, "Anschrift") : "");
-                var address = string.Join(" ", new[]
+                var nameLine = string.Join(" ", new[]
                 {
                     salutation,
                     titles.GetValueOrDefault(Number(row, "Titel" + index + "LFN"), ""),
                     RowText(row, "Vorname" + index),
                     RowText(row, "Name" + index)
                 }.Where(x => x.Length > 0));
-                if (address.Length > 0) lines.Add(address);
-                // The first brief salutation column has no number suffix, while the following ones
+                if (nameLine.Length > 0) lines.Add(nameLine);
+                // The first letter salutation column has no number suffix, while the following ones
                 // are Anrede2 to Anrede4.
-                var briefAddress = RowText(row, "Anrede" + (index == 1 ? "" : index.ToString(CultureInfo.InvariantCulture)));
-                if (briefAddress.Length > 0) lines.Add("Briefanrede: " + briefAddress);
+                var letterSalutation = RowText(row, "Anrede" + (index == 1 ? "" : index.ToString(CultureInfo.InvariantCulture)));
+                if (letterSalutation.Length > 0) lines.Add("Briefanrede: " + letterSalutation);
             }
             foreach (var (columnName, label) in new Dictionary<string, string>(StringComparer.Ordinal)
             {
@@ -437,9 +436,9 @@ public sealed class DomusErpEndpoint : RelationalDomusEndpoint
             throw new ProfileException("Die ERP-Standardanschrift mit AnschriftArtLFN=0 fehlt.");
         var addressKindNames = addressKinds.ToDictionary(
             x => Number(x, "AnschriftArtLFN"), x => Convert.ToString(x["AnschriftArtBez"], CultureInfo.InvariantCulture)!);
-        var addressRows = await QueryAsync(connection, transaction,
+        var roleLinkRows = await QueryAsync(connection, transaction,
             "SELECT [AdressenLFN],[AdressArtLFN] FROM " + Table("TA0167_AdressArtLink"), Array.Empty<(object?, DbType)>(), token);
-        var roles = addressRows.GroupBy(x => Number(x, "AdressenLFN")).ToDictionary(
+        var roles = roleLinkRows.GroupBy(x => Number(x, "AdressenLFN")).ToDictionary(
             x => x.Key, x => x.Select(y => Number(y, "AdressArtLFN")).ToHashSet());
         var communicationRows = await QueryAsync(connection, transaction,
             "SELECT [KommunikationId],[AdressenLFN],[AdresseApLFN],[AnschriftArtLFN],"
@@ -450,22 +449,22 @@ public sealed class DomusErpEndpoint : RelationalDomusEndpoint
         var communications = communicationRows.GroupBy(x => (Number(x, "AdressenLFN"),
             x["AdresseApLFN"] is null ? (int?)null : Number(x, "AdresseApLFN")))
             .ToDictionary(x => x.Key, x => x.ToList());
-        var complementRows = await QueryAsync(connection, transaction,
+        var buildingRows = await QueryAsync(connection, transaction,
             $"SELECT m.[AdressenLFN],o.[ObjektNR] FROM {Table("TA0300_MietEig")} m"
             + $" INNER JOIN {Table("TA0200_Objekt")} o ON m.[ObjektLFN]=o.[ObjektLFN]",
             Array.Empty<(object?, DbType)>(), token);
         // Object numbers are distinct, ascending and comma-joined. For example, 12, 3 and 12
         // become "3,12".
-        var addressComplements = complementRows.GroupBy(x => Number(x, "AdressenLFN")).ToDictionary(
+        var buildingNumbers = buildingRows.GroupBy(x => Number(x, "AdressenLFN")).ToDictionary(
             x => x.Key, x => string.Join(",", x.Select(y => Number(y, "ObjektNR")).Distinct().Order()));
-        var writableItems = items.Where(x => !x.Id.Contains('-')).ToDictionary(x => x.Id, StringComparer.Ordinal);
+        var mainItems = items.Where(x => !x.Id.Contains('-')).ToDictionary(x => x.Id, StringComparer.Ordinal);
         for (var index = 0; index < items.Count; index++)
         {
             var item = items[index];
             var parent = int.Parse(item.Id.Split('-')[0], CultureInfo.InvariantCulture);
             int? personId = item.Id.Contains('-') ? int.Parse(item.Value("PersonId"), CultureInfo.InvariantCulture) : null;
             if (personId is not null)
-                item.Data["Website"] = writableItems[parent.ToString(CultureInfo.InvariantCulture)].Value("Website");
+                item.Data["Website"] = mainItems[parent.ToString(CultureInfo.InvariantCulture)].Value("Website");
             foreach (var (type, field) in RoleFields)
                 item.Data[field] = roles.GetValueOrDefault(parent)?.Contains(type) == true ? "true" : "";
             var rows = communications.GetValueOrDefault((parent, personId), []);
@@ -496,7 +495,7 @@ public sealed class DomusErpEndpoint : RelationalDomusEndpoint
                     "Anschriftsart " + Number(x, "AnschriftArtLFN")) + ": "
                     + communicationKinds.GetValueOrDefault(Number(x, "KontaktartLFN"),
                         "Kontaktart " + Number(x, "KontaktartLFN")) + ": " + x["WertString"])));
-            item.Data["BuildingNumbers"] = addressComplements.GetValueOrDefault(parent, "");
+            item.Data["BuildingNumbers"] = buildingNumbers.GetValueOrDefault(parent, "");
             // An item counts as a vacancy when its last name or keyword starts with "Leerstand",
             // ignoring case.
             item.Data["IsVacancy"] = item.Value("LastName").StartsWith("Leerstand", StringComparison.OrdinalIgnoreCase)

@@ -57,7 +57,7 @@ public static class CliApplication
 
             Console.Error.WriteLine(JsonSerializer.Serialize(new { generatedAt = DateTimeOffset.UtcNow, code = "error", message }));
         }
-        void WriteTruncated(SyncEvent value)
+        void WriteItem(SyncEvent value)
         {
             Write("item", value);
         }
@@ -201,7 +201,7 @@ public static class CliApplication
                 {
                     runTarget.RequiredScope = binding;
                 }
-                var engine = new SyncEngine(source, outlook, store, profile, binding, WriteTruncated, quota);
+                var engine = new SyncEngine(source, outlook, store, profile, binding, WriteItem, quota);
                 if (cli.Command == "discard-pending")
                 {
                     await engine.DiscardPendingAsync(cli.OperationId!, cancellation.Token).ConfigureAwait(false);

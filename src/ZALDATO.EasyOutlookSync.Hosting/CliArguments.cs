@@ -23,7 +23,7 @@ public sealed record CliArguments(
         }
 
         string? profilePath = null;
-        string? discardOperationId = null;
+        string? operationId = null;
         string? recordId = null;
         var command = string.Empty;
         var dryRun = false;
@@ -63,7 +63,7 @@ public sealed record CliArguments(
                     }
 
                     command = argument[2..];
-                    discardOperationId = ReadValue(args, ref i, argument);
+                    operationId = ReadValue(args, ref i, argument);
                     break;
 
                 case "--once" or "--validate" or "--probe" or "--list-folders"
@@ -97,7 +97,7 @@ public sealed record CliArguments(
             throw new ProfileException("--record-id ist ausschließlich für --resolve-pending erforderlich.");
         }
 
-        return new CliArguments(profilePath, command, dryRun, discardOperationId, recordId);
+        return new CliArguments(profilePath, command, dryRun, operationId, recordId);
     }
 
     private static string ReadValue(string[] args, ref int i, string name)

@@ -140,8 +140,8 @@ public static class ScheduledTaskUpgrade
                             System.Text.Encoding encoding = string.IsNullOrWhiteSpace(encodingName)
                                 ? new System.Text.UTF8Encoding(false)
                                 : System.Text.Encoding.GetEncoding(encodingName);
-                            using (var stream = new StreamWriter(new FileStream(backup, FileMode.CreateNew, FileAccess.Write, FileShare.None), encoding))
-                                stream.Write(taskXml);
+                            using (var writer = new StreamWriter(new FileStream(backup, FileMode.CreateNew, FileAccess.Write, FileShare.None), encoding))
+                                writer.Write(taskXml);
 
                             // The XML is re-read after the backup. If the task changed in between,
                             // the backup would not match what gets replaced, so the task is

@@ -114,7 +114,7 @@ public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsync
             // Logon may attach to an Outlook session that is already open, so the profile actually
             // in use is compared afterwards.
             dynamicSession.Logon(options.ProfileName, Missing.Value, false, false);
-            if (!string.Equals((string)((dynamic)session!).CurrentProfileName, options.ProfileName, StringComparison.OrdinalIgnoreCase)) throw new ProfileException("Das geöffnete Outlook-Profil weicht vom konfigurierten Profil ab.");
+            if (!string.Equals((string)dynamicSession.CurrentProfileName, options.ProfileName, StringComparison.OrdinalIgnoreCase)) throw new ProfileException("Das geöffnete Outlook-Profil weicht vom konfigurierten Profil ab.");
         }
         catch { Release(session); session = null; Release(application); application = null; throw; }
     }
@@ -152,11 +152,11 @@ public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsync
             SortedDictionary<string, string> data = ReadMetadata(properties);
             // Once this sync has stored metadata, only contact fields already present in it are
             // read back from the native item, so fields it never wrote do not enter the data.
-            bool ownedData = GetUser(properties, "EasyOutlookSyncDataCount") is not null;
+            bool ownedData = GetUserProperty(properties, "EasyOutlookSyncDataCount") is not null;
             foreach (var pair in RoleProperties)
             {
                 (string key, string property) = pair;
-                string? value = GetUser(properties, property);
+                string? value = GetUserProperty(properties, property);
                 if (value is not null) data[key] = bool.TryParse(value, out bool present) && present ? "true" : "";
             }
 
@@ -192,25 +192,25 @@ public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsync
                 data["Ending"] = Utc((DateTime)native.EndUTC);
                 // An existing stored user wins. Otherwise the user falls back to metadata and then
                 // to appointmentUser.
-                data["User"] = GetUser(properties, "EasyOutlookSyncUser") ?? data.GetValueOrDefault("User", appointmentUser ?? "");
+                data["User"] = GetUserProperty(properties, "EasyOutlookSyncUser") ?? data.GetValueOrDefault("User", appointmentUser ?? "");
                 foreach (string property in ReferenceProperties)
                 {
-                    string? value = GetUser(properties, property);
+                    string? value = GetUserProperty(properties, property);
                     // A stored "0" reference means no reference and becomes "".
                     if (value is not null) data[property] = value == "0" ? "" : value;
                 }
             }
-            string? scope = GetUser(properties, "EasyOutlookSyncScope"), sourceId = GetUser(properties, "EasyOutlookSyncSourceId");
+            string? scope = GetUserProperty(properties, "EasyOutlookSyncScope"), sourceId = GetUserProperty(properties, "EasyOutlookSyncSourceId");
             // Scope and source id must both be present or both absent; a half link rejects the
             // item.
             if ((scope is null) != (sourceId is null)) throw new WriteRejectedException("Die Datenquellenkennung eines Outlook-Eintrags ist unvollständig.");
-            string? link = GetUser(properties, kind == EntityKind.Contact ? "ContactId" : "AppointmentId");
+            string? link = GetUserProperty(properties, kind == EntityKind.Contact ? "ContactId" : "AppointmentId");
             if (link is "" or "0") link = null;
             // Legacy links join the contact id and the contact person id. For example, ContactId
             // "17" and ContactPersonId "3" give "17-3"; a person id of "0" or "" leaves "17".
             if (kind == EntityKind.Contact && link is not null && !link.Contains('-'))
             {
-                string? contactPersonId = GetUser(properties, "ContactPersonId");
+                string? contactPersonId = GetUserProperty(properties, "ContactPersonId");
                 if (contactPersonId is not null and not "0" and not "") link = link + "-" + contactPersonId;
             }
             string? unsupported = null;
@@ -231,8 +231,7 @@ public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsync
             // a change in any of them fails the expectedRevision check in UpdateAsync. Null parts
             // join as empty, so "h|t||" means an item without a link.
             string?[] parts = [ItemHash.Content(item), "|", item.ModifiedAt?.ToString("O"), "|", scope, "|", sourceId];
-            item = item with { Revision = ItemHash.Text(string.Concat(parts)) };
-            return item;
+            return item with { Revision = ItemHash.Text(string.Concat(parts)) };
         }
         finally { Release(properties); }
     }
@@ -273,7 +272,7 @@ public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsync
                     (string key, string property) = pair;
                     // Role flags are written as bool values with type 6 instead of the text
                     // default. ReadItem turns them back into "true" or "" through bool.TryParse.
-                    SetUser(properties, property, item.Flag(key), 6);
+                    SetUserProperty(properties, property, item.Flag(key), 6);
                 }
             }
             else
@@ -283,8 +282,8 @@ public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsync
                 native.Subject = item.Value("Subject");
                 native.Body = item.Value("Body");
                 native.Location = item.Value("Location");
-                SetUser(properties, "EasyOutlookSyncUser", item.Value("User"));
-                foreach (string property in ReferenceProperties) SetUser(properties, property, item.Value(property));
+                SetUserProperty(properties, "EasyOutlookSyncUser", item.Value("User"));
+                foreach (string property in ReferenceProperties) SetUserProperty(properties, property, item.Value(property));
             }
             // Only the chunks of this write and the new count are set. Leftover higher-numbered
             // chunks from a longer earlier payload stay behind but are never read, because
@@ -293,12 +292,12 @@ public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsync
             // A null link leaves any existing link properties on the item as they are.
             if (link is not null)
             {
-                SetUser(properties, "EasyOutlookSyncScope", link.Scope);
-                SetUser(properties, "EasyOutlookSyncSourceId", link.SourceId);
-                SetUser(properties, item.Kind == EntityKind.Contact ? "ContactId" : "AppointmentId", link.SourceId);
+                SetUserProperty(properties, "EasyOutlookSyncScope", link.Scope);
+                SetUserProperty(properties, "EasyOutlookSyncSourceId", link.SourceId);
+                SetUserProperty(properties, item.Kind == EntityKind.Contact ? "ContactId" : "AppointmentId", link.SourceId);
                 // This is the reverse of the legacy join in ReadItem: "17-3" stores "3", and a
                 // source id without '-' stores "0".
-                if (item.Kind == EntityKind.Contact) SetUser(properties, "ContactPersonId", link.SourceId.Contains('-') ? link.SourceId.Split('-')[1] : "0");
+                if (item.Kind == EntityKind.Contact) SetUserProperty(properties, "ContactPersonId", link.SourceId.Contains('-') ? link.SourceId.Split('-')[1] : "0");
             }
         }
         finally { Release(properties); }
@@ -323,27 +322,27 @@ public sealed class OutlookComEndpoint : IOutlookEndpoint, ISyncEndpoint, IAsync
     private static string Utc(DateTime value) => new DateTimeOffset(DateTime.SpecifyKind(value, DateTimeKind.Utc)).ToString("O", CultureInfo.InvariantCulture);
     private static SortedDictionary<string,string> ReadMetadata(dynamic properties)
     {
-        string? countText = GetUser(properties, "EasyOutlookSyncDataCount");
+        string? countText = GetUserProperty(properties, "EasyOutlookSyncDataCount");
         if (countText is null) return new(StringComparer.Ordinal);
         // Counts outside 0 to 1000 or unparsable text are treated as corrupt metadata rather than
         // read.
         if (!int.TryParse(countText, out int count) || count is < 0 or > 1000) throw new WriteRejectedException("Ungültige Outlook-Zuordnungsdaten.");
         StringBuilder chunks = new();
         // A missing chunk rejects the whole record instead of parsing partial JSON.
-        for (int i = 0; i < count; i++) chunks.Append(GetUser(properties, $"EasyOutlookSyncData{i:D4}") ?? throw new WriteRejectedException("Unvollständige Outlook-Zuordnungsdaten."));
+        for (int i = 0; i < count; i++) chunks.Append(GetUserProperty(properties, $"EasyOutlookSyncData{i:D4}") ?? throw new WriteRejectedException("Unvollständige Outlook-Zuordnungsdaten."));
         try { return JsonSerializer.Deserialize<SortedDictionary<string,string>>(chunks.ToString()) ?? throw new WriteRejectedException("Leere Outlook-Zuordnungsdaten."); }
         catch (JsonException) { throw new WriteRejectedException("Beschädigte Outlook-Zuordnungsdaten."); }
     }
     private static void WriteMetadata(dynamic properties, IReadOnlyList<string> chunks)
     {
-        for (int i = 0; i < chunks.Count; i++) SetUser(properties, $"EasyOutlookSyncData{i:D4}", chunks[i]);
-        SetUser(properties, "EasyOutlookSyncDataCount", chunks.Count.ToString(CultureInfo.InvariantCulture));
+        for (int i = 0; i < chunks.Count; i++) SetUserProperty(properties, $"EasyOutlookSyncData{i:D4}", chunks[i]);
+        SetUserProperty(properties, "EasyOutlookSyncDataCount", chunks.Count.ToString(CultureInfo.InvariantCulture));
     }
-    private static string? GetUser(dynamic properties, string name) { dynamic? p = properties.Find(name, true); try { return p is null ? null : Text(p.Value); } finally { Release(p); } }
+    private static string? GetUserProperty(dynamic properties, string name) { dynamic? p = properties.Find(name, true); try { return p is null ? null : Text(p.Value); } finally { Release(p); } }
     /// <summary>
     /// A missing property is created with the given type, 1 by default.
     /// </summary>
-    private static void SetUser(dynamic properties, string name, object? value, int type = 1) { dynamic? p = properties.Find(name, true); p ??= properties.Add(name, type, false); dynamic pp = p!; try { pp.Value = value; } finally { Release(p); } }
+    private static void SetUserProperty(dynamic properties, string name, object? value, int type = 1) { dynamic? p = properties.Find(name, true); p ??= properties.Add(name, type, false); try { p!.Value = value; } finally { Release(p); } }
     private static object? Get(object instance, string name) => instance.GetType().InvokeMember(name, System.Reflection.BindingFlags.GetProperty, null, instance, null, CultureInfo.InvariantCulture);
     private static void Set(object instance, string name, object? value) => instance.GetType().InvokeMember(name, System.Reflection.BindingFlags.SetProperty, null, instance, [value], CultureInfo.InvariantCulture);
     private static string Text(object? value) => Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";

@@ -74,14 +74,14 @@ internal sealed class OutlookFolderEnumerator
         }
         var name = fallbackPath;
         var path = fallbackPath;
-        var evId = "";
+        var entryId = "";
         var kind = "Other";
         var warning = "";
         try
         {
             name = (string)folder.Name;
             path = (string)folder.FolderPath;
-            evId = (string)folder.EntryID;
+            entryId = (string)folder.EntryID;
             // Item types not listed here map to Other.
             kind = (int)folder.DefaultItemType switch
             {
@@ -99,12 +99,12 @@ internal sealed class OutlookFolderEnumerator
         }
         // Entries without an id are never deduplicated. A folder already seen under the same store
         // and id is skipped together with its subtree, which stops cycles.
-        if (evId.Length > 0 && !visited.Add(storeId + "|" + evId)) return;
+        if (entryId.Length > 0 && !visited.Add(storeId + "|" + entryId)) return;
         // Index of this folder's entry, so a failure while listing its children can add the
         // warning to it afterwards.
         var position = result.Count;
         result.Add(new OutlookFolderInfo(
-            path, evId, storeId, kind, parentId, name, warning));
+            path, entryId, storeId, kind, parentId, name, warning));
         dynamic? children = null;
         try
         {
@@ -118,13 +118,13 @@ internal sealed class OutlookFolderEnumerator
                     child = children.Item(childIndex);
                     // The fallback path names the child by its index and is used when the child's
                     // own properties cannot be read.
-                    Visit(child, storeId, evId, path + "\\Ordner " + childIndex, depth + 1);
+                    Visit(child, storeId, entryId, path + "\\Ordner " + childIndex, depth + 1);
                 }
                 catch (COMException)
                 {
                     result.Add(new OutlookFolderInfo(
                         path + "\\Nicht zugänglich (" + childIndex + ")", "", storeId,
-                        "Unavailable", evId, "Nicht zugänglicher Ordner",
+                        "Unavailable", entryId, "Nicht zugänglicher Ordner",
                         Unavailable));
                 }
                 finally

@@ -192,9 +192,9 @@ internal static class GraphContactMapping
         for (int i = 0; i < chunks.Count; i++) properties[Named($"EasyOutlookSyncData{i:D4}")] = chunks[i];
         // Roles are always written as "true" or "false".
         foreach ((string property, string name) in Roles) properties[Named(name, true)] = item.Flag(property) ? "true" : "false";
-        foreach ((string field, string microsoft) in new[] { ("PhoneBusiness", "String 0x3A08"), ("PhoneBusinessSecond", "String 0x3A1B"),
+        foreach ((string field, string propertyId) in new[] { ("PhoneBusiness", "String 0x3A08"), ("PhoneBusinessSecond", "String 0x3A1B"),
                  ("PhoneHome", "String 0x3A09"), ("PhoneHomeSecond", "String 0x3A2F") })
-            if (item.Data.ContainsKey(field)) properties[microsoft] = item.Value(field);
+            if (item.Data.ContainsKey(field)) properties[propertyId] = item.Value(field);
         properties[business ? "String 0x3A24" : "String 0x3A25"] = item.Value("Fax");
         properties[business ? "String 0x3A2B" : "String 0x3A5E"] = item.Value("PoBox");
         if (item.Data.ContainsKey("PhoneMobileSecond")) properties["String 0x3A1F"] = item.Value("PhoneMobileSecond");

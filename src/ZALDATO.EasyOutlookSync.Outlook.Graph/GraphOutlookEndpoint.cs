@@ -122,11 +122,10 @@ public sealed class GraphOutlookEndpoint : IOutlookEndpoint, IAsyncDisposable
         if (GraphContactMapping.Text(row, "parentFolderId") != folderId)
             throw new ConcurrencyException("Der Microsoft-Kontakt befindet sich nicht im gewählten Kontaktordner.");
         var properties = GraphContactMapping.Properties(row);
-        var chunkCount = GraphContactMapping.ChunkCount(properties);
         // Example: 45 backup chunks give the names EasyOutlookSyncData0000 to
         // EasyOutlookSyncData0044, fetched in batches of 20, 20 and 5, which means three extra
         // requests.
-        if (chunkCount is { } count)
+        if (GraphContactMapping.ChunkCount(properties) is { } count)
             // Backup chunks are expanded in batches of 20 per request, read sequentially.
             foreach (var batch in Enumerable.Range(0, count).Select(i => GraphContactMapping.Named($"EasyOutlookSyncData{i:D4}", false)).Chunk(20))
             {
@@ -187,10 +186,10 @@ public sealed class GraphOutlookEndpoint : IOutlookEndpoint, IAsyncDisposable
         {
             var result = (await Get(id, token)).Item;
             if (result.Link != link) throw new IOException("Die Microsoft-Kontaktzuordnung wurde nicht bestätigt.");
-            var afterWrite = GraphContactMapping.Text(acknowledged, "@odata.etag");
+            var acknowledgedEtag = GraphContactMapping.Text(acknowledged, "@odata.etag");
             // An empty etag in the write response skips this comparison, and only the link check
             // above applies.
-            if (afterWrite.Length > 0 && afterWrite != result.Revision)
+            if (acknowledgedEtag.Length > 0 && acknowledgedEtag != result.Revision)
                 throw new IOException("Der Microsoft-Kontakt wurde unmittelbar nach dem Speichern erneut geändert.");
             return result;
         }
